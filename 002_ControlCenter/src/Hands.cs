@@ -643,7 +643,7 @@ namespace ControlCenter
                 // The registered name "FingerImg" plus the digit is also the element name that
                 // OnFingerImgChanged looks up in the template, so template images must use exactly
                 // these names.
-                FingerImageProperty.Insert(i, DependencyProperty.Register("FingerImg" + i.ToString(), typeof(BitmapSource), typeof(Hands), new FrameworkPropertyMetadata(null, OnFingerImgChanged)));
+                FingerImageProperty.Insert(i, DependencyProperty.Register("FingerImage" + i.ToString(), typeof(BitmapSource), typeof(Hands), new FrameworkPropertyMetadata(null, OnFingerImgChanged)));
 
                 // TBX flags rebuild TBXFingers through OnTBXFingerChanged, in the same way the
                 // Finger flags rebuild Fingers.
@@ -652,7 +652,7 @@ namespace ControlCenter
                 TBXFingerEnableProperty.Insert(i, DependencyProperty.Register("TBXFingerEnable" + i.ToString(), typeof(bool), typeof(Hands), new FrameworkPropertyMetadata(true)));
                 // TBX images have no change callback, so this class never pushes them into
                 // template elements; the template has to bind to them itself.
-                TBXFingerImageProperty.Insert(i, DependencyProperty.Register("TBXFingerImg" + i.ToString(), typeof(BitmapSource), typeof(Hands)));
+                TBXFingerImageProperty.Insert(i, DependencyProperty.Register("TBXFingerImage" + i.ToString(), typeof(BitmapSource), typeof(Hands)));
             }
             #endregion
         }
@@ -1172,7 +1172,7 @@ namespace ControlCenter
         public bool TBXFingerEnable7 { get { return (bool)GetValue(TBXFingerEnableProperty[7]); } set { SetValue(TBXFingerEnableProperty[7], value); } }
         public bool TBXFingerEnable8 { get { return (bool)GetValue(TBXFingerEnableProperty[8]); } set { SetValue(TBXFingerEnableProperty[8], value); } }
         public bool TBXFingerEnable9 { get { return (bool)GetValue(TBXFingerEnableProperty[9]); } set { SetValue(TBXFingerEnableProperty[9], value); } }
-        public ObservableCollection<byte> TBXFingersEnable { get { return (ObservableCollection<byte>)GetValue(FingersEnableProperty); } set { SetValue(FingersEnableProperty, value); } } //Can't add FingersEnable they have diferrent reference (the array is the DP, not the .Template.Findname instance, because when binding it copy by value)
+        public ObservableCollection<byte> TBXFingersEnable { get { return (ObservableCollection<byte>)GetValue(TBXFingersEnableProperty); } set { SetValue(TBXFingersEnableProperty, value); } } //Can't add FingersEnable they have diferrent reference (the array is the DP, not the .Template.Findname instance, because when binding it copy by value)
 
         /// <summary>
         /// Per-slot image wrappers. Each set runs OnFingerImgChanged, which writes into the

@@ -785,7 +785,7 @@ public static class InfraTools
 
   public static int GetUserPolicy(String name)
   {
-    Settings cSettings = new Settings();
+    QlClr.Settings cSettings = new QlClr.Settings();
     // Delegates to Settings with the same administrator test used by the generic overload above.
     int policy = cSettings.GetUserPolicy(name, InfraTools.IsPotentialAdministrator);
     return policy;

@@ -168,7 +168,7 @@ namespace ControlCenter
         {
             _bioFrame = bioFrame;
             _changes = new Hashtable();
-            _sett = new Settings();
+            _sett = new QlClr.Settings();
             _elevated = false;
         }
 
