@@ -113,15 +113,26 @@ namespace ControlCenter
     //////////////////////////
     /// SAVE SETTINGS METHODS
 
-    public class SettingsStorage
+    public class SettingsStorage : SettingsStorage.IStorage
     {
+        /// <summary>The logon settings the Windows 7 logon page writes.</summary>
+        public interface IStorage
+        {
+            TLogonType LogonType { get; set; }
+            bool LogonBypass { get; set; }
+            bool IsPOAEnabled { get; set; }
+            bool IsTBXEnabled { get; set; }
+            bool PBASSOEnabled { get; set; }
+            bool Save();
+        }
+
         /// <summary>
         /// Logon choice handed from the LogonType setter to Save, where each value maps to a
         /// different LogonManager.Enable call.
         /// </summary>
         public enum TLogonType
         {
-            FINGEPRINT, FUS, WINDOWS
+            FINGEPRINT, FUS, WINDOWS, PASSWORD = WINDOWS
         }
 
         /// <summary>

@@ -18,7 +18,7 @@ using ControlCenter.Controls;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;
 using System.Security.Principal;
-using SettingsStorage;
+using static ControlCenter.SettingsStorage;
 using System.Text;
 using System.Runtime.InteropServices;
 using System.Windows.Automation;
