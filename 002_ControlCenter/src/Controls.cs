@@ -84,7 +84,7 @@ namespace ControlCenter
     /// <summary>One operation an EnhancedListBox item offers as a button, menu entry or double click.</summary>
     public class EnhancedListBoxOperation
     {
-        public EnhancedListBoxOperation(string title, string description, ImageSource icon, ICommand command,
+        public EnhancedListBoxOperation(string title, string description, BitmapSource icon, ICommand command,
             int buttonId, bool isInContextMenu, bool isOnDoubleClick, bool isSingleExecutable)
         {
             Title = title;
@@ -99,7 +99,7 @@ namespace ControlCenter
         }
         public string Title { get; set; }
         public string Description { get; set; }
-        public ImageSource Icon { get; set; }
+        public BitmapSource Icon { get; set; }
         public ICommand Command { get; set; }
         public int ButtonId { get; set; }
         public int TargetId { get; set; }
@@ -111,7 +111,7 @@ namespace ControlCenter
     /// <summary>An operation whose menu entry opens a submenu of further operations.</summary>
     public class EnhancedListBoxMultiOperation : EnhancedListBoxOperation
     {
-        public EnhancedListBoxMultiOperation(string title, string description, ImageSource icon, EnhancedListBox.Operations subOperations)
+        public EnhancedListBoxMultiOperation(string title, string description, BitmapSource icon, EnhancedListBox.Operations subOperations)
             : base(title, description, icon, null, -1, true, false, false)
         {
             SubOperations = subOperations;

@@ -28,6 +28,14 @@ namespace ControlCenter
 {
     public class DataSource : INotifyPropertyChanged
     {
+        /// <summary>Values of IsUpdateAvailable; CheckMissingItems shows the update link for Available and AlreadyDownloaded.</summary>
+        public static class UpdateStatus
+        {
+            public const int Available = 0;
+            public const int NotAvailable = 1;
+            public const int AlreadyDownloaded = 4;
+        }
+
         private bool _queringBackPage = false;
 
         private Hashtable _initializedPages;

@@ -893,7 +893,7 @@ namespace ControlCenter {
                     DataObject data = new DataObject(DataFormats.DragDropItems, SelectedItems);
                     // DoDragDrop blocks until the drop ends; the payload is SelectedItems under
                     // DragDropItems, and only the Move effect is offered.
-                    DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
+                    System.Windows.DragDrop.DoDragDrop(this, data, DragDropEffects.Move);
                 }
             }
         }

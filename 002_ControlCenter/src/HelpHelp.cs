@@ -141,7 +141,7 @@ namespace ControlCenter
             DataSource ds = (DataSource)DataContext;
             ds.CurrentPage = lastPage;
 
-            Help.ShowHelp(null, HelpProvider.HelpNamespace);
+            System.Windows.Forms.Help.ShowHelp(null, HelpProvider.HelpNamespace);
         }
 
         public virtual bool WillActivate()

@@ -404,7 +404,7 @@ namespace ControlCenter
                                  /// do drag later on the dispatcher
                                  try
                                  {
-                                   DragDrop.DoDragDrop(textBox, obj, DragDropEffects.Copy);
+                                   System.Windows.DragDrop.DoDragDrop(textBox, obj, DragDropEffects.Copy);
                                  }
                                  catch (System.Exception)
                                  {

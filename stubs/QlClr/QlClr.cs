@@ -42,6 +42,7 @@ namespace QlClr
         public string Id { get; set; }
         public string Name { get; set; }
         public bool BackupAllowed { get; set; }
+        public string Description { get; set; }
     }
 
     public class DeviceInfo
@@ -55,7 +56,10 @@ namespace QlClr
         public uint FingerIndex { get; set; }
         public string UserName { get; set; }
         public string Domain { get; set; }
-        public string App { get; set; }
+        public bool App { get; set; }
+        public bool PowerOn { get; set; }
+        public bool TpmL2 { get; set; }
+        public bool Key { get; set; }
     }
 
     /// <summary>A GUI event of the engine: a slash-separated type and its attributes.</summary>
@@ -221,7 +225,7 @@ namespace QlClr
         public List<DeviceFingerprint> DeviceFingerprints { get { return new List<DeviceFingerprint>(); } }
         public event TutorGuiEventDelegate OnTutorGuiEvent;
 
-        public void DeleteDeviceFingerprints(uint[] fingerIndices, bool isTpm) { }
+        public void DeleteDeviceFingerprints(List<uint> fingerIndices, bool isTpm) { }
         public uint GetSecurity(bool admin) { return Security[admin ? 0 : 1]; }
         public void DeviceLockModeChanged() { DeviceLockChanges++; }
         /// <summary>There is no licence on this machine.</summary>
@@ -246,12 +250,17 @@ namespace QlClr
     namespace Bio
     {
         public enum DeviceType : uint { DT_SWIPE = 1, DT_TOUCH, DT_AREA, DT_EDGE_SIGNATURE, DT_SCAN_SIGNATURE, DT_STATIC_SIGNATURE }
-        public enum FormatType { Raw, Bitmap }
+        public class FormatType
+        {
+            public uint mWidth;
+            public uint mHeight;
+        }
         public class Image
         {
-            public FormatType Format;
-            public byte[] Data;
+            public FormatType Format = new FormatType();
+            public byte[] Data = new byte[0];
             public FormatType GetImageFormat() { return Format; }
+            public byte[] GetBWImageData() { return Data; }
         }
     }
 
