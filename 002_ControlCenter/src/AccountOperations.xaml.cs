@@ -154,20 +154,17 @@ namespace ControlCenter
         {
             DataSource ds = (DataSource)this.DataContext;
             _links = new string[10];
-            int count = 0;
-            // Each entry is appended only when its condition holds, so positions shift. For
-            // example, an enrolled user without import/export permission who may reveal gets
-            // Delete, Backup password and Reveal in slots 0 to 2.
+            // Each entry keeps the slot of its action in LinkFired; a disabled one stays null.
             if (ds.CanImportExport)
-                _links[count++] = InfraTools.GetString("Import");
+                _links[0] = InfraTools.GetString("Import");
             if (ds.IsUserEnrolled && ds.CanImportExport)
-                _links[count++] = InfraTools.GetString("Export");
+                _links[1] = InfraTools.GetString("Export");
             if (ds.IsUserEnrolled)
-                _links[count++] = InfraTools.GetString("Delete");
+                _links[2] = InfraTools.GetString("Delete");
             if (ds.IsUserEnrolled)
-                _links[count++] = InfraTools.GetString("BackupPassword");
+                _links[3] = InfraTools.GetString("BackupPassword");
             if (ds.IsUserEnrolled && IsRevealWinPwd)
-                _links[count++] = InfraTools.GetString("RevealPassword");
+                _links[4] = InfraTools.GetString("RevealPassword");
 
             // Existing presenters get the new array; presenters created later receive links only
             // on the next SetLinks call.

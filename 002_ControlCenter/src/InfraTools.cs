@@ -514,7 +514,7 @@ public static class InfraTools
   {
     // Keep reference on resource dictionary, so the resources are not unloaded
 
-    String strResourcePath = String.Format("/{0};component/Strings/Resources.xaml", assembly.FullName);
+    String strResourcePath = String.Format("/{0};component/Strings/Resources.xaml", assembly.GetName().Name);
     // Builds a relative pack component path inside the given assembly. LoadComponent throws if the
     // assembly has no Strings/Resources.xaml, and the catch below then leaves the list unchanged.
     Uri uri = new Uri(strResourcePath, UriKind.Relative);
@@ -728,11 +728,14 @@ public static class InfraTools
       {
         foreach (FrameworkElement el in _stringDictionaries) 
         {
-          // Only ResourceString entries count. A resource of another type under the same key is
-          // treated as not found.
-          ResourceString res_str = el.TryFindResource(name) as ResourceString;
+          // A ResourceString entry, or the string it provided when the dictionary was loaded.
+          // A resource of another type under the same key is treated as not found.
+          object res = el.TryFindResource(name);
+          ResourceString res_str = res as ResourceString;
           if (res_str != null)
           return (String)res_str;
+          if (res is String)
+          return (String)res;
         }
       }
     }

@@ -178,7 +178,7 @@ namespace ControlCenter
         {
             CultureInfo culture = new CultureInfo(UnmanagedUtils.InfraGetLangId());
             string urlStr = InfraTools.GetPolicy<string>(Constants.UpgradeWebPage, Constants.UpgradeWebPageDefault);
-            Process.Start(urlStr + string.Format("?lang={0}", CultureInfo.CreateSpecificCulture(culture.Name).Name));
+            Process.Start(new ProcessStartInfo(urlStr + string.Format("?lang={0}", CultureInfo.CreateSpecificCulture(culture.Name).Name)) { UseShellExecute = true });
         }
 
         /// <summary>
@@ -319,7 +319,7 @@ namespace ControlCenter
                        ds.GetPage("Settings").GetName() + "|Settings/\r" +
                        "/" + ds.GetPage("Help").GetName() + "|Help/";
 
-            if (lastPage.GetId() != "BackupPassword")
+            if (lastPage == null || lastPage.GetId() != "BackupPassword")
             {
                 _multifactorList = QlClr.BioFrame.GetBioFrame().AvailableMultiFactors;
                 // One extra slot for the "none" entry; for example, three factors give four

@@ -274,8 +274,8 @@ namespace ControlCenter
         // A value over 1024 characters is kept out of the PasswordBox. The box is cleared, and
         // _syncoff makes OnPasswordChanged ignore the resulting event, so Text keeps the long
         // value.
-        _syncoff = (Text.Length > 1024);
-        passwordBox.Password = _syncoff ? "" : Text;
+        _syncoff = (Text != null && Text.Length > 1024);
+        passwordBox.Password = _syncoff ? "" : (Text ?? "");
       }
 
       /// update TextBox.
@@ -286,7 +286,7 @@ namespace ControlCenter
 
       // Measures in the control's own font and the current thread's culture, so TxtWidth can grow
       // to fit the text.
-      FormattedText fmtText = new FormattedText(Text,
+      FormattedText fmtText = new FormattedText(Text ?? "",
                                                 Thread.CurrentThread.CurrentCulture,
                                                 FlowDirection.LeftToRight,
                                                 typeface,

@@ -300,7 +300,7 @@ namespace ControlCenter
                 bool? res = dlg.ShowDialog();
                 if (res.HasValue && res.Value)
                 {
-                    Process.Start(_UpdateUri); // downloads
+                    Process.Start(new ProcessStartInfo(_UpdateUri) { UseShellExecute = true }); // downloads
                     List<string> notifiedIds = ds.CurrentUserId.NotifiedUpdatesId;
                     if (notifiedIds.IndexOf(_UpdateId) == -1)
                     {
@@ -344,7 +344,7 @@ namespace ControlCenter
             CheckAutomatically = ds.Settings.UpdateCheckAuto;
             IsDirty = false;
 
-            OnPropertyChanged(new PropertyChangedEventArgs("IsCheckAutomaticallyEnabled"));
+            OnPropertyChanged(new PropertyChangedEventArgs("CheckAutomatically"));
             OnPropertyChanged(new PropertyChangedEventArgs("IsElevated"));
             OnPropertyChanged(new PropertyChangedEventArgs("WasUpdateChecked"));
 
@@ -470,7 +470,7 @@ namespace ControlCenter
         private void OnDownload(Object sender, RoutedEventArgs e)
         {
             DataSource ds = (DataSource)this.DataContext;
-            Process.Start(_UpdateUri); // downloads
+            Process.Start(new ProcessStartInfo(_UpdateUri) { UseShellExecute = true }); // downloads
             List<string> downloadedIds = ds.CurrentUserId.DownloadedUpdatesId;
             if (downloadedIds.IndexOf(_UpdateId) == -1)
             {

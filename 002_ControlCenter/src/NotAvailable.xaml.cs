@@ -1,0 +1,29 @@
+/*
+ * Shown when a licensed feature is switched on without a valid licence; the link opens the upgrade web page.
+ */
+using System.Diagnostics;
+using System.Windows;
+
+namespace ControlCenter
+{
+    public partial class NotAvailable : Window
+    {
+        public NotAvailable(DataSource ds)
+        {
+            InitializeComponent();
+            DataContext = ds;
+            Title = InfraTools.GetString("Caption");
+        }
+
+        private void OnUpgrade(object sender, RoutedEventArgs e)
+        {
+            string url = InfraTools.GetPolicy<string>(Constants.UpgradeWebPage, Constants.UpgradeWebPageDefault);
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+        }
+
+        private void OnOk(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+    }
+}
