@@ -54,7 +54,7 @@ namespace ControlCenter
         public static readonly DependencyProperty PageNameProperty = DependencyProperty.Register("PageName", typeof(string), typeof(PagePresenter));
         public static readonly DependencyProperty DescriptionProperty = DependencyProperty.Register("Description", typeof(string), typeof(PagePresenter));
         public static readonly DependencyProperty IconProperty = DependencyProperty.Register("Icon", typeof(BitmapSource), typeof(PagePresenter));
-        public static readonly DependencyProperty LinksProperty = DependencyProperty.Register("Links", typeof(List<Hyperlink>), typeof(PagePresenter));
+        public static readonly DependencyProperty LinksProperty = DependencyProperty.Register("Links", typeof(List<TextBlock>), typeof(PagePresenter));
 
         static PagePresenter()
         {
@@ -72,7 +72,7 @@ namespace ControlCenter
         public string PageName { get { return (string)GetValue(PageNameProperty); } }
         public string Description { get { return (string)GetValue(DescriptionProperty); } }
         public BitmapSource Icon { get { return (BitmapSource)GetValue(IconProperty); } }
-        public List<Hyperlink> Links { get { return (List<Hyperlink>)GetValue(LinksProperty); } }
+        public List<TextBlock> Links { get { return (List<TextBlock>)GetValue(LinksProperty); } }
 
         public event PresenterReleasedHandler OnRelease;
 
@@ -91,14 +91,14 @@ namespace ControlCenter
         /// <summary>One hyperlink per named link; the i-th calls ChildPage.LinkFired(i).</summary>
         public void SetLinks(string[] links)
         {
-            List<Hyperlink> list = new List<Hyperlink>();
+            List<TextBlock> list = new List<TextBlock>();
             for (int i = 0; i < links.Length; i++)
             {
                 if (string.IsNullOrEmpty(links[i])) continue;
                 byte index = (byte)i;
                 Hyperlink link = new Hyperlink(new Run(links[i]));
                 link.Click += (s, e) => { if (ChildPage != null) ChildPage.LinkFired(index); };
-                list.Add(link);
+                list.Add(new TextBlock(link));
             }
             SetValue(LinksProperty, list);
         }
