@@ -215,8 +215,8 @@ namespace AlaunchAsm
             // Getting culture from installer function in UI thread. Otherwise, an ArgumentException is thrown.
             CultureInfo mCurCulture = new CultureInfo(UnmanagedUtils.InfraGetLangId());
             string strURL = InfraTools.GetPolicy<string>(Constants.UpgradeWebPage, Constants.UpgradeWebPageDefault);
-            System.Diagnostics.Process.Start(strURL + string.Format("?lang={0}", CultureInfo.CreateSpecificCulture(
-                mCurCulture.Name).Name));
+            System.Diagnostics.Process.Start(new ProcessStartInfo(strURL + string.Format("?lang={0}", CultureInfo.CreateSpecificCulture(
+                mCurCulture.Name).Name)) { UseShellExecute = true });
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -54,7 +54,9 @@ namespace PasswordBankClr
             {
                 string url;
                 values.TryGetValue("url", out url);
+                string guid;
                 reg = new WebRegistration { mFrameUrl = url ?? "" };
+                if (values.TryGetValue("guid", out guid)) ((WebRegistration)reg).mGuid = guid;
             }
             else if (type == "dialog") reg = new DlgRegistration();
             else return null;
@@ -64,6 +66,25 @@ namespace PasswordBankClr
             return reg;
         }
 
+        /// <summary>The folder where the password bank keeps the user's registrations (*.reg).</summary>
+        public static string Folder
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PasswordBank"); }
+        }
+
+        /// <summary>Every registration kept in Folder.</summary>
+        public static List<Registration> LoadAll()
+        {
+            List<Registration> list = new List<Registration>();
+            if (!Directory.Exists(Folder)) return list;
+            foreach (string file in Directory.GetFiles(Folder, "*.reg"))
+            {
+                Registration reg = Load(file);
+                if (reg != null) list.Add(reg);
+            }
+            return list;
+        }
+
         /// <summary>Writes the registration in the format Load reads.</summary>
         public void Save(string path)
         {
@@ -71,7 +92,7 @@ namespace PasswordBankClr
             WebRegistration web = this as WebRegistration;
             sb.Append("type=").Append(web != null ? "web" : "dialog").Append('\n');
             sb.Append("name=").Append(mName).Append('\n');
-            if (web != null) sb.Append("url=").Append(web.mFrameUrl).Append('\n');
+            if (web != null) sb.Append("url=").Append(web.mFrameUrl).Append('\n').Append("guid=").Append(web.mGuid).Append('\n');
             foreach (RegField f in mFields)
                 sb.Append("field=").Append(f.mKind).Append('|').Append(f.mFillType).Append('|').Append(f.mFieldText).Append('\n');
             File.WriteAllText(path, sb.ToString(), Encoding.UTF8);

@@ -231,7 +231,7 @@ namespace QlClr
         /// <summary>There is no licence on this machine.</summary>
         public bool GetLicense(LicenseData data) { return false; }
         public bool IsProductRegistered() { return false; }
-        public int GetLimitationNumber(string area, string name, int minimum) { return minimum; }
+        public uint GetLimitationNumber(string area, string name, uint minimum) { return minimum; }
     }
 
     public class CssApi
