@@ -6,6 +6,7 @@
  * the main window stores under Properties["Context"].
  */
 using ControlCenter;
+using PasswordBankAsm;
 using System;
 using System.Threading;
 using System.Windows;

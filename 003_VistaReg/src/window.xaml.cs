@@ -167,8 +167,8 @@ namespace VistaReg
 		private void OnBralazoLink()
 		{
 			System.Globalization.CultureInfo tCulture = new System.Globalization.CultureInfo (UnmanagedUtils.InfraGetLangId ());
-			string url = InfraTools.GetPolicy<string>(Constants.UpgradeWebPage, Constants.UpgradeWebPageDefault);
-			Process.Start(url + string.Format("?lang={0}", System.Globalization.CultureInfo.CreateSpecificCulture(tCulture.Name).Name));  
+			string url = InfraTools.GetPolicy<string>(ControlCenter.Constants.UpgradeWebPage, ControlCenter.Constants.UpgradeWebPageDefault);
+			Process.Start(new ProcessStartInfo(url + string.Format("?lang={0}", System.Globalization.CultureInfo.CreateSpecificCulture(tCulture.Name).Name)) { UseShellExecute = true });  
 		}
 			
 		#region Designer stuff

@@ -275,6 +275,7 @@ namespace QlClr
 
         public class Token
         {
+            public string Id { get; set; }
             public Module OtpModule { get; set; }
             public List<TokenProperty> Details { get; set; } = new List<TokenProperty>();
         }
