@@ -32,6 +32,9 @@ namespace VistaReg
 		// override current thread culture
 		Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo(UnmanagedUtils.InfraGetLangId());
 		Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo (UnmanagedUtils.InfraGetLangId());
+		// the strings of the Control Center and of the wizard
+		InfraTools.LoadStringsFromAssembly(typeof(InfraTools).Assembly);
+		InfraTools.LoadStringsFromAssembly(typeof(App).Assembly);
 	  }
 
 	  protected override void OnStartup(StartupEventArgs e)
