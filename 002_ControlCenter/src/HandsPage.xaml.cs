@@ -91,6 +91,8 @@ namespace ControlCenter
             QlClr.User user = DS.IdentifiedUser;
             Fingers = new ObservableCollection<byte>(user == null
                 ? Enumerable.Empty<byte>() : user.EnrolledFingers.Select(f => (byte)f));
+            // CheckMissingItems also runs this to fill Fingers; only the shown page sets the side panel.
+            if (DS.CurrentPage != this) return;
             DS.Instructions = InfraTools.GetString("FingersInstr");
             DS.Links = "/" + DS.GetPage("StartPage").GetName() + "|StartPage/\r" +
                        "\r/" + DS.GetPage("Identity").GetName() + "|Identity/";

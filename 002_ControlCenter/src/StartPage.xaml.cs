@@ -80,7 +80,6 @@ namespace ControlCenter
         {
             AddPages();
             DS.Instructions = InfraTools.GetString("StartInstr");
-            DS.CheckMissingItems();
         }
 
         public bool WillActivate() { return true; }
