@@ -60,23 +60,10 @@ namespace PasswordBankAsm
         public TokenInfoData OtpTokens { get; } = new TokenInfoData();
         public PasswordsData SpgPasswords { get; } = new PasswordsData();
 
-        /// <summary>The file the registration is written to in the password bank's folder.</summary>
-        public string RegistrationPath
-        {
-            get
-            {
-                string name = string.Concat((_registration.mName ?? "").Split(Path.GetInvalidFileNameChars()));
-                return Path.Combine(Registration.Folder, (name.Length == 0 ? Guid.NewGuid().ToString("N") : name) + ".reg");
-            }
-        }
-
         public void FinishDlg()
         {
             if (_ended) return;
-            if (_page6 != null && _page6.RegistrationName.Length > 0)
-                _registration.mName = _page6.RegistrationName;
-            Directory.CreateDirectory(Registration.Folder);
-            _registration.Save(RegistrationPath);
+            RegistrationStore.Write(_registration, _page6 == null ? null : _page6.RegistrationName, Registration.Folder);
             _ended = true;
             _owner.Close();
         }
