@@ -53,7 +53,7 @@ namespace PasswordBankAsm
 
         public bool IsSmartFeatureDetected
         {
-            get { return DetectedEWalletFields.Count > 0 || DetectedVariableFields.Count > 0 || DetectedOtpField != null || DetectedSpgField != null; }
+            get { return _registration.mFields.Any(f => f.mKind == FieldKind.EWallet || f.mKind == FieldKind.Variable || f.mKind == FieldKind.Otp || f.mKind == FieldKind.Spg); }
         }
 
         /// <summary>No OTP module is installed with the engine stand-in, so there are no tokens.</summary>

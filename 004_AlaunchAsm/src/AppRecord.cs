@@ -15,11 +15,9 @@ namespace AlaunchAsm
     {
         public TextBox titleField = new TextBox { Width = 160, Margin = new System.Windows.Thickness(2) };
         private readonly TextBox _fileField = new TextBox { Width = 240, Margin = new System.Windows.Thickness(2) };
-        private readonly AppLauncher _launcher;
-
+        /// <summary>AppList hands in its launcher; a record needs nothing of it.</summary>
         public AppRecord(AppLauncher launcher)
         {
-            _launcher = launcher;
             titleField.SetBinding(TextBox.TextProperty, new Binding("AppTitle") { Source = this, Mode = BindingMode.TwoWay });
             _fileField.SetBinding(TextBox.TextProperty, new Binding("AppFile") { Source = this, Mode = BindingMode.TwoWay });
             StackPanel row = new StackPanel { Orientation = Orientation.Horizontal };
