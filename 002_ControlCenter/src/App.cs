@@ -32,14 +32,14 @@ namespace ControlCenter
         public static int Main(string[] args)
         {
             App app = new App();
-            OpenSplashScreen();
-            Skin.LoadDefault();
-
             List<PageCache.AssemblySource> sources = new List<PageCache.AssemblySource>();
             sources.Add(new PageCache.AssemblySource("ctlcntrv"));
             sources.Add(new PageCache.AssemblySource("EWalletAsm"));
             sources.Add(new PageCache.AssemblySource("AlaunchAsm"));
             InfraTools.StringSources = sources;
+
+            OpenSplashScreen();
+            Skin.LoadDefault();
 
             DataSource ds = new DataSource("ctlcntrv", sources);
             foreach (string arg in args)
@@ -70,6 +70,8 @@ namespace ControlCenter
                 ShowInTaskbar = false,
                 Content = new TextBlock { Text = InfraTools.GetApplicationName(), Margin = new Thickness(48), FontSize = 18 }
             };
+            // The first window made becomes the application's main window: the splash must not.
+            if (Current.MainWindow == _splash) Current.MainWindow = null;
             _splash.Show();
         }
 

@@ -144,7 +144,12 @@ namespace ControlCenter
                         _assembly = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == AssemblyName);
                         if (_assembly == null)
                             try { _assembly = Assembly.Load(new AssemblyName(AssemblyName)); }
-                            catch (Exception) { }
+                            catch (Exception)
+                            {
+                                // A plug-in is not in the program's deps file: load it from the program's folder.
+                                try { _assembly = Assembly.LoadFrom(System.IO.Path.Combine(AppContext.BaseDirectory, AssemblyName + ".dll")); }
+                                catch (Exception) { }
+                            }
                     }
                     return _assembly;
                 }
