@@ -1,12 +1,19 @@
 // Stand-in for the biometric engine's managed wrapper (QlClr). The real engine talks to a
-// fingerprint device and a system service; this one has no device and keeps its users,
-// fingers and settings in memory for the running process. The licence is never valid here.
+// fingerprint device and a system service; this one is a plain device that always reads one of
+// the user's enrolled fingers, keeps its users in a file under the local application data,
+// writes settings to the registry where the program reads them, and finds updates in a local
+// folder. The licence is never valid here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
+using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
+using System.Text.Json;
+using System.Threading;
+using Microsoft.Win32;
 
 namespace QlClr
 {
@@ -33,6 +40,7 @@ namespace QlClr
         public string mParameters;
         public string mTitle;
         public ApplicationRecord(ApplicationRecordType type) { mType = type; }
+        public ApplicationRecord() { }
     }
 
     public class LicenseData { }
@@ -78,64 +86,137 @@ namespace QlClr
     public class UserId
     {
         internal User Data;
+        private GuiEventDelegate _onGuiEvent;
+        private UserReadyDelegate _onUserVerified;
+        private Timer _reader;
         public UserId(string userName, string domainName) { UserName = userName; DomainName = domainName; }
         public string UserName { get; private set; }
         public string DomainName { get; private set; }
         public bool IsEnrolled { get { return Data != null; } }
-        public bool HasTemplateOnDevice { get { return false; } }
+        /// <summary>True when one of the user's fingers is stored on the device.</summary>
+        public bool HasTemplateOnDevice
+        {
+            get { return BioFrame.GetBioFrame().DeviceFingerprints.Any(f => f.UserName == UserName && f.Domain == DomainName); }
+        }
         public bool IsMultifactorUsed { get { return Data != null && !string.IsNullOrEmpty(Data.MultiFactor); } }
         public bool HasBackupPassword { get { return Data != null && Data.HasBackupPassword; } }
         public List<string> NotifiedUpdatesId { get; set; } = new List<string>();
         public List<string> DownloadedUpdatesId { get; set; } = new List<string>();
         public bool? LastAutoUpdateCheck { get; private set; }
-        public event GuiEventDelegate OnGuiEvent;
-        public event UserReadyDelegate OnUserVerified;
+        public event GuiEventDelegate OnGuiEvent { add { _onGuiEvent += value; } remove { _onGuiEvent -= value; } }
+
+        /// <summary>Awaiting a verification starts the reader: a few seconds later it reads one of the user's fingers.</summary>
+        public event UserReadyDelegate OnUserVerified
+        {
+            add
+            {
+                _onUserVerified += value;
+                if (_reader != null) _reader.Dispose();
+                _reader = new Timer(ReadFinger, null, 4000, Timeout.Infinite);
+            }
+            remove { _onUserVerified -= value; }
+        }
+
+        private void ReadFinger(object state)
+        {
+            UserReadyDelegate verified = _onUserVerified;
+            if (verified == null) return;
+            Event begin = new Event("bioframe/process/begin");
+            begin.Attributes["process"] = "verify";
+            if (_onGuiEvent != null) _onGuiEvent(begin);
+            if (Data != null && Data.EnrolledFingers.Count > 0) verified(Data, null);
+            else verified(null, new InvalidOperationException("No enrolled finger of " + UserName + " was read."));
+        }
 
         public void AutoUpdateCheckDone(bool success) { LastAutoUpdateCheck = success; }
 
-        /// <summary>Without a device there is no finger to verify: returns the user's data, enrolling it first.</summary>
+        /// <summary>Returns the user's data, enrolling the user first.</summary>
         public User Verify()
         {
             if (Data == null) Data = new User(this);
             return Data;
         }
 
-        /// <summary>Accepts the user's backup password once one was set.</summary>
+        /// <summary>Accepts the user's backup password, or the Windows password when the OS accepts it.</summary>
         public User Verify(string password)
         {
-            if (Data == null || !Data.HasBackupPassword || Data.BackupPassword != password)
+            if (Data == null || !(Data.HasBackupPassword && Data.BackupPassword == password || IsWindowsPassword(password)))
                 throw new UnauthorizedAccessException("The password does not match.");
             return Data;
         }
+
+        private bool IsWindowsPassword(string password)
+        {
+            IntPtr token;
+            if (!OperatingSystem.IsWindows() || !LogonUser(UserName, DomainName, password, 2, 0, out token)) return false;
+            CloseHandle(token);
+            return true;
+        }
+
+        [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode, EntryPoint = "LogonUserW")]
+        private static extern bool LogonUser(string user, string domain, string pwd, int type, int provider, out IntPtr token);
+        [DllImport("kernel32.dll")]
+        private static extern bool CloseHandle(IntPtr handle);
+
+        /// <summary>Restores the user's data that User.ExportUser wrote; a wrong password is refused.</summary>
+        public User ImportUser(byte[] data, string password)
+        {
+            string[] record;
+            try
+            {
+                using (Aes aes = Aes.Create())
+                {
+                    aes.Key = User.ExportKey(password, data.Take(16).ToArray());
+                    record = Encoding.UTF8.GetString(aes.DecryptCbc(data.Skip(32).ToArray(), data.Skip(16).Take(16).ToArray())).Split('\n');
+                }
+            }
+            catch (CryptographicException) { record = new string[0]; }
+            if (record.Length != 3 || record[0] != DomainName + "\\" + UserName)
+                throw new UnauthorizedAccessException("The password does not match, or the file holds another user's data.");
+            User user = Verify();
+            user.EnrolledFingers.Clear();
+            user.EnrolledFingers.AddRange(record[1].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(uint.Parse));
+            user.SetMultifactor(record[2], true, "", "");
+            return user;
+        }
+
+        /// <summary>Deletes the user's enrolment: the user's data is dropped.</summary>
+        public void DeleteUser() { Data = null; }
     }
 
     public class User : IDisposable
     {
+        private string _backupPassword = "", _windowsPassword = "";
         public User(UserId id) { UserIdentity = id; }
         public UserId UserIdentity { get; private set; }
-        public string BackupPassword { get; set; }
-        public string WindowsPassword { get; set; }
+        /// <summary>Unset reads as the empty string, as the engine hands it.</summary>
+        public string BackupPassword { get { return _backupPassword; } set { _backupPassword = value ?? ""; } }
+        public string WindowsPassword { get { return _windowsPassword; } set { _windowsPassword = value ?? ""; } }
         public List<uint> EnrolledFingers { get; } = new List<uint>();
         public List<ApplicationRecord[]> Applications { get; set; } = new List<ApplicationRecord[]>();
-        public string MultiFactor { get; private set; } = "";
+        public string MultiFactor { get; internal set; } = "";
         public bool HasBackupPassword { get { return !string.IsNullOrEmpty(BackupPassword); } }
         public bool IsAddFingerInProgress { get; set; }
-        private string _csp = "", _pin = "";
+        internal string Csp = "", Pin = "";
 
         public void SetMultifactor(string id, bool useBackupPassword, string cspName, string pin)
         {
             MultiFactor = id ?? "";
-            _csp = cspName ?? "";
-            _pin = pin ?? "";
-            if (!useBackupPassword) BackupPassword = null;
+            Csp = cspName ?? "";
+            Pin = pin ?? "";
         }
 
         public void GetCspData(ref string cspName, ref string pin, ref byte[] hash, ref byte[] salt)
         {
-            cspName = _csp;
-            pin = _pin;
+            cspName = Csp;
+            pin = Pin;
             salt = salt ?? RandomNumberGenerator.GetBytes(16);
-            hash = SHA256.HashData(salt.Concat(Encoding.UTF8.GetBytes(_pin)).ToArray());
+            hash = SHA256.HashData(salt.Concat(Encoding.UTF8.GetBytes(Pin)).ToArray());
+        }
+
+        internal static byte[] ExportKey(string password, byte[] salt)
+        {
+            return Rfc2898DeriveBytes.Pbkdf2(password ?? "", salt, 10000, HashAlgorithmName.SHA256, 32);
         }
 
         /// <summary>The user's record (name, domain, fingers), encrypted with a key derived from the password.</summary>
@@ -146,7 +227,7 @@ namespace QlClr
             byte[] salt = RandomNumberGenerator.GetBytes(16);
             using (Aes aes = Aes.Create())
             {
-                aes.Key = Rfc2898DeriveBytes.Pbkdf2(password ?? "", salt, 10000, HashAlgorithmName.SHA256, 32);
+                aes.Key = ExportKey(password, salt);
                 byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(record), aes.IV);
                 return salt.Concat(aes.IV).Concat(cipher).ToArray();
             }
@@ -155,21 +236,29 @@ namespace QlClr
         public void Dispose() { }
     }
 
-    /// <summary>Writes values into a key/value store, one per location.</summary>
+    /// <summary>Writes values under HKEY_LOCAL_MACHINE\Software\(location), where the program reads its settings.</summary>
     public class Settings
     {
-        public static readonly Dictionary<string, object> Store = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+        private const string PolicyKey = @"Software\policies\BRALAZO\fingerprint";
         private string _location = "";
+        /// <summary>The engine's service obtains the rights here; this stand-in writes with the process's own.</summary>
         public void Elevate() { }
         public void SetLocation(string location) { _location = location; }
-        public void SetString(string name, string value) { Store[_location + "\\" + name] = value; }
-        public void SetNumber(string name, int value) { Store[_location + "\\" + name] = value; }
-        public void DeleteValue(string name) { Store.Remove(_location + "\\" + name); }
+        private RegistryKey Key() { return Registry.LocalMachine.CreateSubKey(@"Software\" + _location); }
+        public void SetString(string name, string value) { using (RegistryKey key = Key()) key.SetValue(name, value); }
+        public void SetNumber(string name, int value) { using (RegistryKey key = Key()) key.SetValue(name, value, RegistryValueKind.DWord); }
+        public void DeleteValue(string name) { using (RegistryKey key = Key()) key.DeleteValue(name, false); }
         public void SetSecurity(uint admin, uint user) { BioFrame.GetBioFrame().Security = new[] { admin, user }; }
+
+        /// <summary>The policy (name + "Admin" or "User") from the policy keys, then the settings; 1 when none is set.</summary>
         public int GetUserPolicy(string name, bool admin)
         {
-            object v;
-            return Store.TryGetValue("policies\\" + name + (admin ? "Admin" : "User"), out v) ? (int)v : 1;
+            name += admin ? "Admin" : "User";
+            foreach (RegistryKey root in new[] { Registry.LocalMachine, Registry.CurrentUser })
+                using (RegistryKey key = root.OpenSubKey(PolicyKey))
+                    if (key != null && key.GetValue(name) is int value) return value;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\Protector Suite QL\1.0\settings"))
+                return key != null && key.GetValue(name) is int value ? value : 1;
         }
     }
 
@@ -180,15 +269,88 @@ namespace QlClr
             public string Id { get; set; }
             public string Location { get; set; }
         }
-        /// <summary>No update server is reachable: there is never an update.</summary>
-        public UpdateInfo[] Check() { return new UpdateInfo[0]; }
+
+        /// <summary>The local update source: QLCLR_UPDATE_SOURCE, else the folder QlClr\Updates under the local application data.</summary>
+        public static string Source
+        {
+            get
+            {
+                return Environment.GetEnvironmentVariable("QLCLR_UPDATE_SOURCE") ?? Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QlClr", "Updates");
+            }
+        }
+
+        /// <summary>Each file of the update source is one update: its name the id, its path the location.</summary>
+        public UpdateInfo[] Check()
+        {
+            if (!Directory.Exists(Source)) return new UpdateInfo[0];
+            return Directory.GetFiles(Source).OrderBy(f => f, StringComparer.Ordinal)
+                .Select(f => new UpdateInfo { Id = Path.GetFileName(f), Location = f }).ToArray();
+        }
     }
 
     public class BioFrame
     {
         private static BioFrame _frame;
         private readonly Dictionary<string, UserId> _users = new Dictionary<string, UserId>();
+        private readonly HashSet<string> _deletedFromDevice = new HashSet<string>();
         internal uint[] Security = { 0, 0 };
+
+        /// <summary>The users' file: what the engine keeps of its users between starts.</summary>
+        public static string UsersFile
+        {
+            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QlClr", "users.json"); }
+        }
+
+        private class StoredUser
+        {
+            public string UserName { get; set; }
+            public string DomainName { get; set; }
+            public List<string> NotifiedUpdatesId { get; set; }
+            public List<string> DownloadedUpdatesId { get; set; }
+            public bool Enrolled { get; set; }
+            public string BackupPassword { get; set; }
+            public List<uint> EnrolledFingers { get; set; }
+            public List<ApplicationRecord[]> Applications { get; set; }
+            public string MultiFactor { get; set; }
+            public string Csp { get; set; }
+            public string Pin { get; set; }
+        }
+
+        private BioFrame()
+        {
+            if (File.Exists(UsersFile))
+                foreach (StoredUser stored in JsonSerializer.Deserialize<List<StoredUser>>(File.ReadAllText(UsersFile), Json))
+                {
+                    UserId id = new UserId(stored.UserName, stored.DomainName)
+                    {
+                        NotifiedUpdatesId = stored.NotifiedUpdatesId,
+                        DownloadedUpdatesId = stored.DownloadedUpdatesId
+                    };
+                    if (stored.Enrolled)
+                    {
+                        id.Data = new User(id) { BackupPassword = stored.BackupPassword, Applications = stored.Applications, MultiFactor = stored.MultiFactor, Csp = stored.Csp, Pin = stored.Pin };
+                        id.Data.EnrolledFingers.AddRange(stored.EnrolledFingers);
+                    }
+                    _users[stored.DomainName + "\\" + stored.UserName] = id;
+                }
+            AppDomain.CurrentDomain.ProcessExit += delegate { Save(); };
+        }
+
+        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { IncludeFields = true };
+
+        /// <summary>Writes the users to UsersFile (the Windows password is not kept).</summary>
+        public void Save()
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(UsersFile));
+            File.WriteAllText(UsersFile, JsonSerializer.Serialize(_users.Values.Select(id => new StoredUser
+            {
+                UserName = id.UserName, DomainName = id.DomainName, NotifiedUpdatesId = id.NotifiedUpdatesId,
+                DownloadedUpdatesId = id.DownloadedUpdatesId, Enrolled = id.Data != null,
+                BackupPassword = id.Data?.BackupPassword, EnrolledFingers = id.Data?.EnrolledFingers, Applications = id.Data?.Applications,
+                MultiFactor = id.Data?.MultiFactor, Csp = id.Data?.Csp, Pin = id.Data?.Pin
+            }).ToList(), Json));
+        }
 
         public static BioFrame GetBioFrame()
         {
@@ -208,10 +370,11 @@ namespace QlClr
             }
         }
 
-        public DeviceInfo CurrentDevice { get { return null; } }
+        /// <summary>A plain swipe device, always present.</summary>
+        public DeviceInfo CurrentDevice { get; } = new DeviceInfo { Version = 0x04020000, Type = (uint)Bio.DeviceType.DT_SWIPE };
         public int DeviceBio { get; set; }
-        public bool IsTBXPresent { get { return false; } }
-        public bool IsTBXAvailable { get { return false; } }
+        public bool IsTBXPresent { get { return true; } }
+        public bool IsTBXAvailable { get { return true; } }
         public bool IsPoaPossible { get { return false; } }
         public bool IsAreaSensor { get { return false; } }
         public bool ShowLicense { get { return false; } }
@@ -221,11 +384,39 @@ namespace QlClr
         public bool IsLEDEnabled { get; set; }
         public int DeviceLockChanges { get; private set; }
         public List<TBXPasswordStatus> TBXPasswordStatuses { get { return new List<TBXPasswordStatus>(); } }
-        public List<Multifactor> AvailableMultiFactors { get { return new List<Multifactor>(); } }
-        public List<DeviceFingerprint> DeviceFingerprints { get { return new List<DeviceFingerprint>(); } }
+
+        public List<Multifactor> AvailableMultiFactors
+        {
+            get
+            {
+                return new List<Multifactor>
+                {
+                    new Multifactor { Id = "CID_PassportSecurity::ScModulePin", Name = "Smart card with PIN", Description = "A finger and a smart card with its PIN.", BackupAllowed = true },
+                    new Multifactor { Id = "CID_PassportSecurity::ScModuleNoPin", Name = "Smart card", Description = "A finger and a smart card.", BackupAllowed = true }
+                };
+            }
+        }
+
+        /// <summary>The enrolled fingers of the users, less those deleted from the device during this run.</summary>
+        public List<DeviceFingerprint> DeviceFingerprints
+        {
+            get
+            {
+                return _users.Values.Where(id => id.Data != null).SelectMany(id => id.Data.EnrolledFingers.Select(f => new DeviceFingerprint
+                {
+                    FingerIndex = f, UserName = id.UserName, Domain = id.DomainName, App = true, PowerOn = IsPOAEnabled
+                })).Where(f => !_deletedFromDevice.Contains(f.Domain + "\\" + f.UserName + "|" + f.FingerIndex)).ToList();
+            }
+        }
         public event TutorGuiEventDelegate OnTutorGuiEvent;
 
-        public void DeleteDeviceFingerprints(List<uint> fingerIndices, bool isTpm) { }
+        /// <summary>Removes the fingerprints at the given positions of DeviceFingerprints.</summary>
+        public void DeleteDeviceFingerprints(List<uint> fingerIndices, bool isTpm)
+        {
+            List<DeviceFingerprint> stored = DeviceFingerprints;
+            foreach (uint index in fingerIndices)
+                _deletedFromDevice.Add(stored[(int)index].Domain + "\\" + stored[(int)index].UserName + "|" + stored[(int)index].FingerIndex);
+        }
         public uint GetSecurity(bool admin) { return Security[admin ? 0 : 1]; }
         public void DeviceLockModeChanged() { DeviceLockChanges++; }
         /// <summary>There is no licence on this machine.</summary>
