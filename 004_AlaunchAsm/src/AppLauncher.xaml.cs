@@ -90,6 +90,12 @@ namespace AlaunchAsm
                 mTitle = _startMenuTitle, mApplication = _startMenuApplication, mParameters = ""
             };
             _startMenuTitle = _startMenuApplication = "";
+            // The licence cap that AppList applies when adding.
+            if (!_dataSource.IsFullVersion && Entries.Count >= BioFrame.GetBioFrame().GetLimitationNumber("AppLauncher", "MaxApps", 1))
+            {
+                MessageBox.Show(Application.Current.MainWindow, InfraTools.GetString("AppLimitReached"), InfraTools.GetString("Caption"), MessageBoxButton.OK);
+                return;
+            }
             Entries.Add(new[] { record });
             Refresh();
         }

@@ -5,6 +5,7 @@
  */
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using QlClr;
@@ -27,8 +28,11 @@ namespace AlaunchAsm
         }
 
         public ApplicationRecordType Type { get; set; }
-        public string AppTitle { get; set; }
-        public string AppFile { get; set; }
+        // Dependency properties, so that the bound boxes show values set after the binding.
+        public static readonly DependencyProperty AppTitleProperty = DependencyProperty.Register("AppTitle", typeof(string), typeof(AppRecord));
+        public static readonly DependencyProperty AppFileProperty = DependencyProperty.Register("AppFile", typeof(string), typeof(AppRecord));
+        public string AppTitle { get { return (string)GetValue(AppTitleProperty); } set { SetValue(AppTitleProperty, value); } }
+        public string AppFile { get { return (string)GetValue(AppFileProperty); } set { SetValue(AppFileProperty, value); } }
         public string AppParameters { get; set; }
     }
 
