@@ -328,6 +328,49 @@ namespace ControlCenter
             DoExport((string)e.Parameter);
         }
 
+        public void CanImportUser(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = CanImportExport;
+        }
+
+        /// <summary>Restores the current user's data from a file that export wrote, with its password.</summary>
+        public void OnImportUser(object sender, ExecutedRoutedEventArgs e)
+        {
+            System.Windows.Forms.OpenFileDialog dlgOpen = new System.Windows.Forms.OpenFileDialog();
+            dlgOpen.DefaultExt = ".vtp";
+            dlgOpen.Filter = InfraTools.GetString("Filter");
+            if (dlgOpen.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+
+            var pwd = new PasswordDlg(false);
+            pwd.Owner = Application.Current.MainWindow;
+            if (!(pwd.ShowDialog() ?? false)) return;
+            try
+            {
+                IdentifiedUser = CurrentUserId.ImportUser(File.ReadAllBytes(dlgOpen.FileName), pwd.Password);
+                CurrentPage = GetPage("StartPage");
+            }
+            catch (Exception ex)
+            {
+                InfraTools.ShowError(Application.Current.MainWindow, ex);
+            }
+        }
+
+        public void CanDeleteUser(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = IsUserEnrolled;
+        }
+
+        /// <summary>After confirmation, deletes the current user's enrolment and goes to the start page.</summary>
+        public void OnDeleteUser(object sender, ExecutedRoutedEventArgs e)
+        {
+            if (MessageBox.Show(Application.Current.MainWindow, InfraTools.GetString("DeleteUserConfirm"), InfraTools.GetString("Caption"),
+                MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+            CurrentUserId.DeleteUser();
+            IdentifiedUser = null;
+            IsUserEnrolled = false;
+            CurrentPage = StartPage;
+        }
+
         private bool? _validLicense = default(bool?);
         public DataSource(string processName, List<PageCache.AssemblySource> assemblies)
         {

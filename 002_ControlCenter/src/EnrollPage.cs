@@ -4,21 +4,15 @@
  */
 using System;
 using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media.Imaging;
 
 namespace ControlCenter
 {
-    public class EnrollPage : UserControl, IPage
+    public class EnrollPage : SimplePage
     {
-        public EnrollPage()
+        public EnrollPage() : base("Enroll", "EnrollInstr")
         {
-            Button enroll = new Button { Content = "Enroll", Padding = new Thickness(12, 4, 12, 4), HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-            enroll.Click += OnEnroll;
-            Content = enroll;
+            AddButton("Enroll", null, OnEnroll);
         }
-
-        private DataSource DS { get { return (DataSource)DataContext; } }
 
         private void OnEnroll(object sender, RoutedEventArgs e)
         {
@@ -32,29 +26,5 @@ namespace ControlCenter
                 InfraTools.ShowError(null, ex);
             }
         }
-
-        public bool NeedsUserVerified() { return false; }
-        public void LinkFired(byte number) { }
-        public bool IsChangePossible(ref object page) { return true; }
-        public string GetName() { return InfraTools.GetString("Enroll"); }
-        public string GetDescription() { return ""; }
-        public Array GetLinks() { return new string[0]; }
-        public BitmapSource GetIcon() { return null; }
-        public BitmapSource GetIcon2() { return null; }
-        public PagePresenter GetPresenter() { return new PagePresenter { ChildPage = this }; }
-        public void Initialize(DataSource ds) { DataContext = ds; }
-        public double GetMaxHeight() { return ActualHeight; }
-        public double GetMaxWidth() { return ActualWidth; }
-        public string GetId() { return "EnrollPage"; }
-
-        public void OnActivated(IPage lastPage)
-        {
-            DS.Instructions = InfraTools.GetString("EnrollInstr");
-            DS.Links = "";
-        }
-
-        public bool WillActivate() { return true; }
-        public void CustomAction(string param) { }
-        public bool IsAvailable() { return true; }
     }
 }

@@ -776,6 +776,14 @@ public static class InfraTools
     return ret;
   }
 
+  /// <summary>Opens the upgrade web page (the UpgradeWebPage policy, else its default) in the UI language.</summary>
+  public static void OpenUpgradePage()
+  {
+    System.Globalization.CultureInfo culture = new System.Globalization.CultureInfo(UnmanagedUtils.InfraGetLangId());
+    string url = GetPolicy<string>(Constants.UpgradeWebPage, Constants.UpgradeWebPageDefault);
+    System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url + string.Format("?lang={0}", System.Globalization.CultureInfo.CreateSpecificCulture(culture.Name).Name)) { UseShellExecute = true });
+  }
+
   public static T GetUserPolicy<T>(String name, T defaultValue)
   {
     // Adds "Admin" or "User" to the policy name according to IsPotentialAdministrator. For

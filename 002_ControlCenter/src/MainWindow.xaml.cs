@@ -33,6 +33,8 @@ namespace ControlCenter
             CommandBindings.Add(new CommandBinding(SwitchPage, ds.OnSwitchPage, ds.CanSwitchPage));
             CommandBindings.Add(new CommandBinding(AutoExportUser, ds.OnAutoExportUser, ds.CanAutoExportUser));
             CommandBindings.Add(new CommandBinding(ExportUser, ds.OnExportUser, ds.CanExportUser));
+            CommandBindings.Add(new CommandBinding(ImportUser, ds.OnImportUser, ds.CanImportUser));
+            CommandBindings.Add(new CommandBinding(DeleteUser, ds.OnDeleteUser, ds.CanDeleteUser));
             CommandBindings.Add(new CommandBinding(RevealPasswordCmd,
                 (s, e) => new RevealPassword(ds) { Owner = this }.ShowDialog(),
                 (s, e) => e.CanExecute = ds.IsUserVerified && ds.IdentifiedUser != null));
@@ -51,7 +53,8 @@ namespace ControlCenter
 
         private void OnInstructionLink(object sender, RoutedPropertyChangedEventArgs<string> e)
         {
-            _ds.CurrentPage = _ds.GetPage(e.NewValue);
+            if (e.NewValue == "UpgradeProduct") InfraTools.OpenUpgradePage();
+            else _ds.CurrentPage = _ds.GetPage(e.NewValue);
         }
     }
 }

@@ -17,8 +17,7 @@ namespace ControlCenter
 
         private void OnUpgrade(object sender, RoutedEventArgs e)
         {
-            string url = InfraTools.GetPolicy<string>(Constants.UpgradeWebPage, Constants.UpgradeWebPageDefault);
-            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+            InfraTools.OpenUpgradePage();
         }
 
         private void OnOk(object sender, RoutedEventArgs e)
