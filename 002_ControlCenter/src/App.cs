@@ -40,6 +40,7 @@ namespace ControlCenter
 
             OpenSplashScreen();
             Skin.LoadDefault();
+            HelpProvider.HelpNamespace = InfraTools.GetAvailableLocale("pshomev.chm");
 
             DataSource ds = new DataSource("ctlcntrv", sources);
             foreach (string arg in args)

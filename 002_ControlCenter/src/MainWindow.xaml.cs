@@ -1,7 +1,7 @@
 /*
  * The Control Center's window. Its DataContext is the DataSource: it shows the current page, the
  * breadcrumb navigator, the instructions and side links, and binds the routed commands the pages
- * run to the DataSource handlers. On Loaded it opens the start page and closes the splash.
+ * run to the DataSource handlers. On Loaded it closes the splash and opens the start page (the Update page in update mode).
  */
 using System;
 using System.Windows;
@@ -42,8 +42,9 @@ namespace ControlCenter
 
         private void OnLoaded(object sender, RoutedEventArgs e)
         {
-            _ds.CurrentPage = _ds.StartPage;
             App.CloseSplashScreen();
+            // In update mode the Update page's check runs first: it ends the program when nothing is to be reported.
+            _ds.CurrentPage = _ds.IsAutomaticUpdateCheckMode ? _ds.GetPage("Update") : _ds.StartPage;
         }
 
         private void OnNavigatorLink(object sender, RoutedPropertyChangedEventArgs<byte> e)

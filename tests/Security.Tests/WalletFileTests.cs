@@ -29,5 +29,24 @@ namespace Security.Tests
             Assert.Equal(guid, items[0].Entries[0].ItemGuid);
             Assert.Equal("", items[0].Entries[1].Value);
         }
+
+        [Fact]
+        public void AFailedSaveLeavesTheEarlierWalletReadable()
+        {
+            string path = Path.GetTempFileName();
+            var card = new WalletFile.Item { Name = "Card" };
+            card.Entries.Add(new EStuff("Number", "1234", Guid.Empty));
+            WalletFile.Write(path, new[] { card });
+
+            var pasted = new WalletFile.Item { Name = "Pasted" };
+            pasted.Entries.Add(new EStuff("Note", "a\u0001b", Guid.Empty));
+            Assert.ThrowsAny<ArgumentException>(() => WalletFile.Write(path, new[] { card, pasted }));
+
+            var items = WalletFile.Read(path);
+            File.Delete(path);
+            Assert.Equal("Card", Assert.Single(items).Name);
+            Assert.Equal("1234", items[0].Entries[0].Value);
+            Assert.False(File.Exists(path + ".tmp"));
+        }
     }
 }

@@ -23,6 +23,8 @@ namespace EWalletAsm
         }
 
         public ObservableCollection<Stuff> Items { get; } = new ObservableCollection<Stuff>();
+        /// <summary>The item that Add made, until a save keeps it.</summary>
+        private Stuff _unsavedItem;
         public bool IsDirty { get; set; }
 
         private DataSource DS { get { return (DataSource)DataContext; } }
@@ -40,6 +42,7 @@ namespace EWalletAsm
         /// <summary>Writes every item to the wallet file; false when it cannot be written.</summary>
         public bool Apply()
         {
+            _unsavedItem = null;
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
@@ -101,6 +104,7 @@ namespace EWalletAsm
         {
             Stuff item = new Stuff { Name = InfraTools.GetString("Newitem") };
             Items.Add(item);
+            _unsavedItem = item;
             Open(item, true);
         }
 
@@ -146,6 +150,9 @@ namespace EWalletAsm
 
         public void OnActivated(IPage lastPage)
         {
+            // A new item that its page did not save is not kept.
+            if (_unsavedItem != null) Items.Remove(_unsavedItem);
+            _unsavedItem = null;
             itemList.Items.Refresh();
             DS.Instructions = InfraTools.GetString("EWalletInstr");
             DS.Links = "/" + DS.GetPage("StartPage").GetName() + "|StartPage/\r" +

@@ -4,6 +4,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 
@@ -18,14 +19,23 @@ namespace EWalletAsm
             public List<EStuff> Entries = new List<EStuff>();
         }
 
+        /// <summary>Writes a new file beside the wallet and then puts it in its place, so a failed save leaves the wallet whole.</summary>
         public static void Write(string path, IEnumerable<Item> items)
         {
-            new XElement("wallet", items.Select(i => new XElement("item",
+            string temp = path + ".tmp";
+            try { Element(items).Save(temp); }
+            catch (Exception) { File.Delete(temp); throw; }
+            File.Move(temp, path, true);
+        }
+
+        private static XElement Element(IEnumerable<Item> items)
+        {
+            return new XElement("wallet", items.Select(i => new XElement("item",
                 new XAttribute("name", i.Name ?? ""),
                 new XAttribute("icon", i.Icon == null ? "" : Convert.ToBase64String(i.Icon)),
                 i.Entries.Select(e => new XElement("entry",
                     new XAttribute("name", e.Name ?? ""), new XAttribute("value", e.Value ?? ""),
-                    new XAttribute("guid", e.ItemGuid)))))).Save(path);
+                    new XAttribute("guid", e.ItemGuid))))));
         }
 
         public static List<Item> Read(string path)
