@@ -697,6 +697,15 @@ namespace ControlCenter
     }
 
 
+    /// <summary>A string of the loaded string dictionaries by id, in XAML: {local:String Apply}.</summary>
+    [MarkupExtensionReturnType(typeof(string))]
+    public class StringExtension : MarkupExtension
+    {
+        public StringExtension(string id) { Id = id; }
+        public string Id { get; set; }
+        public override object ProvideValue(IServiceProvider serviceProvider) { return InfraTools.GetString(Id); }
+    }
+
     // Converts text to current locale
     [MarkupExtensionReturnType(typeof(string))]
     [Localizability(LocalizationCategory.Text)]

@@ -3,8 +3,8 @@
  * hosted in a WindowsFormsHost. The constructor looks up the player's type library in the registry
  * and turns playing off if it is missing; otherwise the player is created on the first Loaded
  * event and configured on each load. IsPlayEnabled is true only for an existing file with a .wav
- * extension and is re-announced whenever SoundFile changes. Browse writes the chosen path into the
- * text box. Play raises PlayStarted, then stops, loads and starts the file.
+ * extension and is re-announced whenever SoundFile changes. Browse sets SoundFile to the chosen path,
+ * which the text box shows. Play raises PlayStarted, then stops, loads and starts the file.
  */
 using System;
 using System.ComponentModel;
@@ -140,7 +140,7 @@ namespace ControlCenter
 
       if (fileDlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
       {
-        textBox.Text = fileDlg.FileName;
+        SoundFile = fileDlg.FileName;
       }
     }
 
