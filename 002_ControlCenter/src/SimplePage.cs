@@ -1,7 +1,7 @@
 /*
- * The plainest pages of the Control Center (EnrollPage, Welcome, Export, LogonAnimation): a text
- * and a row of buttons, all from Strings/Resources.xaml, with the IPage members such a page leaves
- * as they are. A page's id is its class name.
+ * The plainest pages of the Control Center (EnrollPage, Welcome, Export, LogonAnimation, and the
+ * settings pages on SettingsPage): texts, controls and buttons, all from Strings/Resources.xaml,
+ * with the IPage members such a page leaves as they are. A page's id is its class name.
  */
 using System;
 using System.Windows;
@@ -15,6 +15,8 @@ namespace ControlCenter
     {
         private readonly StackPanel _panel = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
         private readonly string _nameId, _instrId;
+        /// <summary>The page's icon in the skin folder, or null for none.</summary>
+        protected string IconFile;
 
         /// <summary>The page's name and side-panel instruction are the strings nameId and instrId.</summary>
         protected SimplePage(string nameId, string instrId)
@@ -34,20 +36,25 @@ namespace ControlCenter
         protected void AddElement(UIElement element) { _panel.Children.Add(element); }
 
         /// <summary>A button captioned with the string captionId that runs command (with no parameter), else clicked.</summary>
-        protected void AddButton(string captionId, ICommand command, RoutedEventHandler clicked)
+        protected Button AddButton(string captionId, ICommand command, RoutedEventHandler clicked)
         {
             Button button = new Button { Content = InfraTools.GetString(captionId), Command = command, Padding = new Thickness(12, 4, 12, 4), Margin = new Thickness(4), HorizontalAlignment = HorizontalAlignment.Center };
             if (clicked != null) button.Click += clicked;
             _panel.Children.Add(button);
+            return button;
         }
 
         public virtual bool NeedsUserVerified() { return false; }
         public void LinkFired(byte number) { }
-        public bool IsChangePossible(ref object page) { return true; }
+        public virtual bool IsChangePossible(ref object page) { return true; }
         public string GetName() { return InfraTools.GetString(_nameId); }
         public string GetDescription() { return ""; }
         public Array GetLinks() { return new string[0]; }
-        public BitmapSource GetIcon() { return null; }
+        public BitmapSource GetIcon()
+        {
+            return IconFile == null ? null : new BitmapImage(new Uri(Skin.GetSkinPath() + "/" + IconFile, UriKind.RelativeOrAbsolute));
+        }
+
         public BitmapSource GetIcon2() { return null; }
         public PagePresenter GetPresenter() { return new PagePresenter { ChildPage = this }; }
         public void Initialize(DataSource ds) { DataContext = ds; }
@@ -55,7 +62,7 @@ namespace ControlCenter
         public double GetMaxWidth() { return ActualWidth; }
         public string GetId() { return GetType().Name; }
 
-        public void OnActivated(IPage lastPage)
+        public virtual void OnActivated(IPage lastPage)
         {
             DS.Instructions = InfraTools.GetString(_instrId);
             DS.Links = "";
