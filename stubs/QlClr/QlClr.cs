@@ -332,7 +332,7 @@ namespace QlClr
                         id.Data = new User(id) { BackupPassword = stored.BackupPassword, Applications = stored.Applications, MultiFactor = stored.MultiFactor, Csp = stored.Csp, Pin = stored.Pin };
                         id.Data.EnrolledFingers.AddRange(stored.EnrolledFingers);
                     }
-                    _users[stored.DomainName + "\\" + stored.UserName] = id;
+                    _users[UserKey(stored.DomainName, stored.UserName)] = id;
                 }
             AppDomain.CurrentDomain.ProcessExit += delegate { Save(); };
         }
@@ -362,7 +362,7 @@ namespace QlClr
         {
             get
             {
-                string key = Environment.UserDomainName + "\\" + Environment.UserName;
+                string key = UserKey(Environment.UserDomainName, Environment.UserName);
                 UserId id;
                 if (!_users.TryGetValue(key, out id))
                     _users[key] = id = new UserId(Environment.UserName, Environment.UserDomainName);
@@ -405,7 +405,7 @@ namespace QlClr
                 return _users.Values.Where(id => id.Data != null).SelectMany(id => id.Data.EnrolledFingers.Select(f => new DeviceFingerprint
                 {
                     FingerIndex = f, UserName = id.UserName, Domain = id.DomainName, App = true, PowerOn = IsPOAEnabled
-                })).Where(f => !_deletedFromDevice.Contains(f.Domain + "\\" + f.UserName + "|" + f.FingerIndex)).ToList();
+                })).Where(f => !_deletedFromDevice.Contains(DeviceKey(f))).ToList();
             }
         }
         public event TutorGuiEventDelegate OnTutorGuiEvent;
@@ -415,8 +415,11 @@ namespace QlClr
         {
             List<DeviceFingerprint> stored = DeviceFingerprints;
             foreach (uint index in fingerIndices)
-                _deletedFromDevice.Add(stored[(int)index].Domain + "\\" + stored[(int)index].UserName + "|" + stored[(int)index].FingerIndex);
+                _deletedFromDevice.Add(DeviceKey(stored[(int)index]));
         }
+
+        private static string UserKey(string domain, string user) { return domain + "\\" + user; }
+        private static string DeviceKey(DeviceFingerprint f) { return UserKey(f.Domain, f.UserName) + "|" + f.FingerIndex; }
         public uint GetSecurity(bool admin) { return Security[admin ? 0 : 1]; }
         public void DeviceLockModeChanged() { DeviceLockChanges++; }
         /// <summary>There is no licence on this machine.</summary>
