@@ -23,7 +23,7 @@ namespace ControlCenter
     public partial class AccountOperations : UserControl, IPage, INotifyPropertyChanged
     {
         /// <summary>
-        /// Presenters handed out by GetPresenter; released ones remove themselves, so SetLinks
+        /// The page's own presenter and those handed out by GetPresenter; released ones remove themselves, so SetLinks
         /// reaches only live presenters.
         /// </summary>
         private List<IPagePresenter> _pagePresenters = new List<IPagePresenter>();
@@ -41,6 +41,9 @@ namespace ControlCenter
         public AccountOperations()
         {
             InitializeComponent();
+            // The page's own presenter reads the links before Initialize builds them, so SetLinks
+            // updates it with the presenters handed out.
+            _pagePresenters.Add(OwnPresenter);
         }
 
         #region IPage Members

@@ -1,6 +1,6 @@
 /*
  * The password bank's list types the registration wizard shows: the summary rows (name, value) of
- * a registration, the OTP tokens to choose from and the generated (SPG) passwords to choose from.
+ * a registration (password values masked), the OTP tokens to choose from and the generated (SPG) passwords to choose from.
  */
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -19,7 +19,19 @@ namespace PasswordBankAsm
         }
     }
 
-    public class SummaryData : ObservableCollection<PwdbankRegfields.SummaryInfo> { }
+    public class SummaryData : ObservableCollection<PwdbankRegfields.SummaryInfo>
+    {
+        /// <summary>Lists the registration's fields as they stand, masking every password kind's value.</summary>
+        public void Fill(PasswordBankClr.Registration registration)
+        {
+            Clear();
+            foreach (PasswordBankClr.RegField field in registration.mFields)
+            {
+                bool secret = field.mKind == PasswordBankClr.FieldKind.Password || field.mKind == PasswordBankClr.FieldKind.Spg || field.mKind == PasswordBankClr.FieldKind.Otp;
+                Add(new PwdbankRegfields.SummaryInfo(field.mKind.ToString(), secret ? "********" : field.mFieldText));
+            }
+        }
+    }
 
     public class TokenInfo
     {

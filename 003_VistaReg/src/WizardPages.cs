@@ -1,6 +1,7 @@
 /*
  * The wizard's later pages: Page3 lists the fields the registration will fill (its SummaryData
- * _summary), Page6 asks for the registration's name. Both end the wizard through the context.
+ * _summary, rebuilt each time it is shown), Page6 asks for the registration's name. Both end the
+ * wizard through the context.
  */
 using System.Windows;
 using System.Windows.Controls;
@@ -14,9 +15,8 @@ namespace VistaReg
 
         public Page3(WizardContext context)
         {
-            foreach (PasswordBankClr.RegField field in context._registration.mFields)
-                _summary.Add(new PwdbankRegfields.SummaryInfo(field.mKind.ToString(),
-                    field.mKind == PasswordBankClr.FieldKind.Password ? "********" : field.mFieldText));
+            // Built each time the page is shown, so it lists what Page2a changed.
+            Loaded += (s, e) => _summary.Fill(context._registration);
             WizardButtons buttons = new WizardButtons { IsNextButtonVisible = context._page6 != null, IsFinishButtonVisible = context._page6 == null };
             buttons.Back += (s, e) => NavigationService.Navigate((object)context._page2a ?? context._page1);
             buttons.Next += (s, e) => NavigationService.Navigate(context._page6);

@@ -371,6 +371,7 @@ namespace VistaReg
 			// The field list is taken from the third page's summary when that page exists.
 			if (_context._page3 != null)
 			{
+				_context._page3._summary.Fill(_context._registration);
 				lvFields.ItemsSource = _context._page3._summary;
 			}
 
