@@ -1,8 +1,9 @@
 // Stand-in for the biometric engine's managed wrapper (QlClr). The real engine talks to a
 // fingerprint device and a system service; this one is a plain device that always reads one of
-// the user's enrolled fingers, keeps its users in a file under the local application data,
-// writes settings to the registry where the program reads them, and finds updates in a local
-// folder. The licence is never valid here.
+// the user's enrolled fingers (and a swipe for the tutorial), keeps its users and the fingers
+// deleted from the device in a file under the local application data, writes settings to the
+// registry where the program reads them, and finds updates in a local folder. The licence is
+// never valid here.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -89,6 +90,8 @@ namespace QlClr
         private GuiEventDelegate _onGuiEvent;
         private UserReadyDelegate _onUserVerified;
         private Timer _reader;
+        /// <summary>The user's fingers deleted from the device.</summary>
+        internal HashSet<uint> DeletedFromDevice = new HashSet<uint>();
         public UserId(string userName, string domainName) { UserName = userName; DomainName = domainName; }
         public string UserName { get; private set; }
         public string DomainName { get; private set; }
@@ -158,26 +161,23 @@ namespace QlClr
         [DllImport("kernel32.dll")]
         private static extern bool CloseHandle(IntPtr handle);
 
-        /// <summary>Restores the user's data that User.ExportUser wrote; a wrong password is refused.</summary>
+        /// <summary>Restores the user's whole record that User.ExportUser wrote; a wrong password is refused.</summary>
         public User ImportUser(byte[] data, string password)
         {
-            string[] record;
+            StoredUser record;
             try
             {
                 using (Aes aes = Aes.Create())
                 {
                     aes.Key = User.ExportKey(password, data.Take(16).ToArray());
-                    record = Encoding.UTF8.GetString(aes.DecryptCbc(data.Skip(32).ToArray(), data.Skip(16).Take(16).ToArray())).Split('\n');
+                    record = JsonSerializer.Deserialize<StoredUser>(aes.DecryptCbc(data.Skip(32).ToArray(), data.Skip(16).Take(16).ToArray()), StoredUser.Json);
                 }
             }
-            catch (CryptographicException) { record = new string[0]; }
-            if (record.Length != 3 || record[0] != DomainName + "\\" + UserName)
+            catch (Exception e) when (e is CryptographicException || e is JsonException || e is ArgumentException) { record = null; }
+            if (record == null || !record.Enrolled || record.DomainName != DomainName || record.UserName != UserName)
                 throw new UnauthorizedAccessException("The password does not match, or the file holds another user's data.");
-            User user = Verify();
-            user.EnrolledFingers.Clear();
-            user.EnrolledFingers.AddRange(record[1].Split(',', StringSplitOptions.RemoveEmptyEntries).Select(uint.Parse));
-            user.SetMultifactor(record[2], true, "", "");
-            return user;
+            record.RestoreTo(this);
+            return Data;
         }
 
         /// <summary>Deletes the user's enrolment: the user's data is dropped.</summary>
@@ -186,7 +186,7 @@ namespace QlClr
 
     public class User : IDisposable
     {
-        private string _backupPassword = "", _windowsPassword = "";
+        private string _backupPassword = "", _windowsPassword = "", _protectedWindowsPassword, _protectedFor = "";
         public User(UserId id) { UserIdentity = id; }
         public UserId UserIdentity { get; private set; }
         /// <summary>Unset reads as the empty string, as the engine hands it.</summary>
@@ -195,13 +195,43 @@ namespace QlClr
         public List<uint> EnrolledFingers { get; } = new List<uint>();
         public List<ApplicationRecord[]> Applications { get; set; } = new List<ApplicationRecord[]>();
         public string MultiFactor { get; internal set; } = "";
-        public bool HasBackupPassword { get { return !string.IsNullOrEmpty(BackupPassword); } }
+        /// <summary>While an extra factor is set without the backup password, the stored one is not offered.</summary>
+        public bool HasBackupPassword { get { return !string.IsNullOrEmpty(BackupPassword) && (UseBackupPassword || MultiFactor.Length == 0); } }
         public bool IsAddFingerInProgress { get; set; }
         internal string Csp = "", Pin = "";
+        internal bool UseBackupPassword = true;
+
+        /// <summary>The Windows password encrypted for the current Windows user (null where there is none), made again only when it changes.</summary>
+        internal string ProtectedWindowsPassword
+        {
+            get
+            {
+                if (_protectedFor != _windowsPassword)
+                {
+                    _protectedWindowsPassword = _windowsPassword.Length == 0 || !OperatingSystem.IsWindows() ? null :
+                        Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(_windowsPassword), null, DataProtectionScope.CurrentUser));
+                    _protectedFor = _windowsPassword;
+                }
+                return _protectedWindowsPassword;
+            }
+            set
+            {
+                string plain = "";
+                try
+                {
+                    if (!string.IsNullOrEmpty(value) && OperatingSystem.IsWindows())
+                        plain = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(value), null, DataProtectionScope.CurrentUser));
+                }
+                catch (Exception e) when (e is CryptographicException || e is FormatException) { }
+                _protectedWindowsPassword = value;
+                _windowsPassword = _protectedFor = plain;
+            }
+        }
 
         public void SetMultifactor(string id, bool useBackupPassword, string cspName, string pin)
         {
             MultiFactor = id ?? "";
+            UseBackupPassword = useBackupPassword;
             Csp = cspName ?? "";
             Pin = pin ?? "";
         }
@@ -219,21 +249,72 @@ namespace QlClr
             return Rfc2898DeriveBytes.Pbkdf2(password ?? "", salt, 10000, HashAlgorithmName.SHA256, 32);
         }
 
-        /// <summary>The user's record (name, domain, fingers), encrypted with a key derived from the password.</summary>
+        /// <summary>The user's whole stored record, encrypted with a key derived from the password.</summary>
         public byte[] ExportUser(string password)
         {
-            string record = UserIdentity.DomainName + "\\" + UserIdentity.UserName + "\n" +
-                string.Join(",", EnrolledFingers) + "\n" + MultiFactor;
+            byte[] record = JsonSerializer.SerializeToUtf8Bytes(StoredUser.Of(UserIdentity), StoredUser.Json);
             byte[] salt = RandomNumberGenerator.GetBytes(16);
             using (Aes aes = Aes.Create())
             {
                 aes.Key = ExportKey(password, salt);
-                byte[] cipher = aes.EncryptCbc(Encoding.UTF8.GetBytes(record), aes.IV);
+                byte[] cipher = aes.EncryptCbc(record, aes.IV);
                 return salt.Concat(aes.IV).Concat(cipher).ToArray();
             }
         }
 
         public void Dispose() { }
+    }
+
+    /// <summary>What the engine keeps of a user: one a user in the users' file, the user's own in an export.</summary>
+    internal class StoredUser
+    {
+        internal static readonly JsonSerializerOptions Json = new JsonSerializerOptions { IncludeFields = true };
+
+        public string UserName { get; set; }
+        public string DomainName { get; set; }
+        public List<string> NotifiedUpdatesId { get; set; }
+        public List<string> DownloadedUpdatesId { get; set; }
+        public List<uint> DeletedFromDevice { get; set; }
+        public bool Enrolled { get; set; }
+        public string BackupPassword { get; set; }
+        public bool UseBackupPassword { get; set; } = true;
+        /// <summary>Encrypted for the current Windows user, never plain.</summary>
+        public string WindowsPassword { get; set; }
+        public List<uint> EnrolledFingers { get; set; }
+        public List<ApplicationRecord[]> Applications { get; set; }
+        public string MultiFactor { get; set; }
+        public string Csp { get; set; }
+        public string Pin { get; set; }
+
+        public static StoredUser Of(UserId id)
+        {
+            return new StoredUser
+            {
+                UserName = id.UserName, DomainName = id.DomainName, NotifiedUpdatesId = id.NotifiedUpdatesId,
+                DownloadedUpdatesId = id.DownloadedUpdatesId, DeletedFromDevice = id.DeletedFromDevice.OrderBy(f => f).ToList(), Enrolled = id.Data != null,
+                BackupPassword = id.Data?.BackupPassword, UseBackupPassword = id.Data == null || id.Data.UseBackupPassword, WindowsPassword = id.Data?.ProtectedWindowsPassword,
+                EnrolledFingers = id.Data?.EnrolledFingers, Applications = id.Data?.Applications, MultiFactor = id.Data?.MultiFactor, Csp = id.Data?.Csp, Pin = id.Data?.Pin
+            };
+        }
+
+        /// <summary>Gives the user all that the record holds; a record of a user not enrolled drops the user's data.</summary>
+        public void RestoreTo(UserId id)
+        {
+            id.NotifiedUpdatesId = NotifiedUpdatesId ?? new List<string>();
+            id.DownloadedUpdatesId = DownloadedUpdatesId ?? new List<string>();
+            id.DeletedFromDevice = new HashSet<uint>(DeletedFromDevice ?? new List<uint>());
+            if (!Enrolled) { id.Data = null; return; }
+            User user = id.Data ?? (id.Data = new User(id));
+            user.BackupPassword = BackupPassword;
+            user.UseBackupPassword = UseBackupPassword;
+            user.ProtectedWindowsPassword = WindowsPassword;
+            user.EnrolledFingers.Clear();
+            user.EnrolledFingers.AddRange(EnrolledFingers ?? new List<uint>());
+            user.Applications = Applications ?? new List<ApplicationRecord[]>();
+            user.MultiFactor = MultiFactor ?? "";
+            user.Csp = Csp ?? "";
+            user.Pin = Pin ?? "";
+        }
     }
 
     /// <summary>Writes values under HKEY_LOCAL_MACHINE\Software\(location), where the program reads its settings.</summary>
@@ -293,7 +374,9 @@ namespace QlClr
     {
         private static BioFrame _frame;
         private readonly Dictionary<string, UserId> _users = new Dictionary<string, UserId>();
-        private readonly HashSet<string> _deletedFromDevice = new HashSet<string>();
+        private string _saved;
+        private TutorGuiEventDelegate _onTutorGuiEvent;
+        private Timer _tutor;
         internal uint[] Security = { 0, 0 };
 
         /// <summary>The users' file: what the engine keeps of its users between starts.</summary>
@@ -302,54 +385,29 @@ namespace QlClr
             get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QlClr", "users.json"); }
         }
 
-        private class StoredUser
-        {
-            public string UserName { get; set; }
-            public string DomainName { get; set; }
-            public List<string> NotifiedUpdatesId { get; set; }
-            public List<string> DownloadedUpdatesId { get; set; }
-            public bool Enrolled { get; set; }
-            public string BackupPassword { get; set; }
-            public List<uint> EnrolledFingers { get; set; }
-            public List<ApplicationRecord[]> Applications { get; set; }
-            public string MultiFactor { get; set; }
-            public string Csp { get; set; }
-            public string Pin { get; set; }
-        }
-
         private BioFrame()
         {
             if (File.Exists(UsersFile))
-                foreach (StoredUser stored in JsonSerializer.Deserialize<List<StoredUser>>(File.ReadAllText(UsersFile), Json))
+                foreach (StoredUser stored in JsonSerializer.Deserialize<List<StoredUser>>(File.ReadAllText(UsersFile), StoredUser.Json))
                 {
-                    UserId id = new UserId(stored.UserName, stored.DomainName)
-                    {
-                        NotifiedUpdatesId = stored.NotifiedUpdatesId,
-                        DownloadedUpdatesId = stored.DownloadedUpdatesId
-                    };
-                    if (stored.Enrolled)
-                    {
-                        id.Data = new User(id) { BackupPassword = stored.BackupPassword, Applications = stored.Applications, MultiFactor = stored.MultiFactor, Csp = stored.Csp, Pin = stored.Pin };
-                        id.Data.EnrolledFingers.AddRange(stored.EnrolledFingers);
-                    }
+                    UserId id = new UserId(stored.UserName, stored.DomainName);
+                    stored.RestoreTo(id);
                     _users[UserKey(stored.DomainName, stored.UserName)] = id;
                 }
+            _saved = Users();
             AppDomain.CurrentDomain.ProcessExit += delegate { Save(); };
         }
 
-        private static readonly JsonSerializerOptions Json = new JsonSerializerOptions { IncludeFields = true };
+        private string Users() { return JsonSerializer.Serialize(_users.Values.Select(StoredUser.Of).ToList(), StoredUser.Json); }
 
-        /// <summary>Writes the users to UsersFile (the Windows password is not kept).</summary>
+        /// <summary>Writes the users to UsersFile when this process changed them, so that it keeps what another process saved meanwhile.</summary>
         public void Save()
         {
+            string users = Users();
+            if (users == _saved) return;
             Directory.CreateDirectory(Path.GetDirectoryName(UsersFile));
-            File.WriteAllText(UsersFile, JsonSerializer.Serialize(_users.Values.Select(id => new StoredUser
-            {
-                UserName = id.UserName, DomainName = id.DomainName, NotifiedUpdatesId = id.NotifiedUpdatesId,
-                DownloadedUpdatesId = id.DownloadedUpdatesId, Enrolled = id.Data != null,
-                BackupPassword = id.Data?.BackupPassword, EnrolledFingers = id.Data?.EnrolledFingers, Applications = id.Data?.Applications,
-                MultiFactor = id.Data?.MultiFactor, Csp = id.Data?.Csp, Pin = id.Data?.Pin
-            }).ToList(), Json));
+            File.WriteAllText(UsersFile, users);
+            _saved = users;
         }
 
         public static BioFrame GetBioFrame()
@@ -397,7 +455,7 @@ namespace QlClr
             }
         }
 
-        /// <summary>The enrolled fingers of the users, less those deleted from the device during this run.</summary>
+        /// <summary>The enrolled fingers of the users, less those deleted from the device.</summary>
         public List<DeviceFingerprint> DeviceFingerprints
         {
             get
@@ -405,21 +463,47 @@ namespace QlClr
                 return _users.Values.Where(id => id.Data != null).SelectMany(id => id.Data.EnrolledFingers.Select(f => new DeviceFingerprint
                 {
                     FingerIndex = f, UserName = id.UserName, Domain = id.DomainName, App = true, PowerOn = IsPOAEnabled
-                })).Where(f => !_deletedFromDevice.Contains(DeviceKey(f))).ToList();
+                }).Where(f => !id.DeletedFromDevice.Contains(f.FingerIndex))).ToList();
             }
         }
-        public event TutorGuiEventDelegate OnTutorGuiEvent;
+
+        /// <summary>While the tutorial listens, the device reads a swipe a few seconds after it subscribes and again after each read.</summary>
+        public event TutorGuiEventDelegate OnTutorGuiEvent
+        {
+            add
+            {
+                _onTutorGuiEvent += value;
+                if (_tutor != null) _tutor.Dispose();
+                _tutor = new Timer(ReadTutorSwipe, null, 4000, 4000);
+            }
+            remove
+            {
+                _onTutorGuiEvent -= value;
+                if (_onTutorGuiEvent == null && _tutor != null) { _tutor.Dispose(); _tutor = null; }
+            }
+        }
+
+        private void ReadTutorSwipe(object state)
+        {
+            foreach (string type in new[] { "bioframe/process/begin", "bioframe/feedback/process/success", "bioframe/process/end" })
+            {
+                TutorGuiEventDelegate tutor = _onTutorGuiEvent;
+                if (tutor == null) return;
+                Event e = new Event(type);
+                e.Attributes["process"] = "tutorpane";
+                tutor(e, null);
+            }
+        }
 
         /// <summary>Removes the fingerprints at the given positions of DeviceFingerprints.</summary>
         public void DeleteDeviceFingerprints(List<uint> fingerIndices, bool isTpm)
         {
             List<DeviceFingerprint> stored = DeviceFingerprints;
             foreach (uint index in fingerIndices)
-                _deletedFromDevice.Add(DeviceKey(stored[(int)index]));
+                _users[UserKey(stored[(int)index].Domain, stored[(int)index].UserName)].DeletedFromDevice.Add(stored[(int)index].FingerIndex);
         }
 
         private static string UserKey(string domain, string user) { return domain + "\\" + user; }
-        private static string DeviceKey(DeviceFingerprint f) { return UserKey(f.Domain, f.UserName) + "|" + f.FingerIndex; }
         public uint GetSecurity(bool admin) { return Security[admin ? 0 : 1]; }
         public void DeviceLockModeChanged() { DeviceLockChanges++; }
         /// <summary>There is no licence on this machine.</summary>
