@@ -23,8 +23,8 @@ namespace ControlCenter
     public partial class AccountOperations : UserControl, IPage, INotifyPropertyChanged
     {
         /// <summary>
-        /// The page's own presenter and those handed out by GetPresenter; released ones remove themselves, so SetLinks
-        /// reaches only live presenters.
+        /// The page's own presenter and those handed out by GetPresenter; released ones remove
+        /// themselves, so SetLinks reaches only live presenters.
         /// </summary>
         private List<IPagePresenter> _pagePresenters = new List<IPagePresenter>();
         /// <summary>

@@ -1,6 +1,7 @@
 /*
  * The password bank's list types the registration wizard shows: the summary rows (name, value) of
- * a registration (password values masked), the OTP tokens to choose from and the generated (SPG) passwords to choose from.
+ * a registration (password values masked), the OTP tokens to choose from and the generated (SPG)
+ * passwords to choose from.
  */
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
