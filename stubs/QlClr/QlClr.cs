@@ -7,6 +7,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Security.Cryptography;
 using System.IO;
@@ -187,12 +188,12 @@ namespace QlClr
     public class User : IDisposable
     {
         private string _backupPassword = "", _windowsPassword = "", _protectedWindowsPassword, _protectedFor = "";
-        public User(UserId id) { UserIdentity = id; }
+        public User(UserId id) { UserIdentity = id; EnrolledFingers = new FingerList(id); }
         public UserId UserIdentity { get; private set; }
         /// <summary>Unset reads as the empty string, as the engine hands it.</summary>
         public string BackupPassword { get { return _backupPassword; } set { _backupPassword = value ?? ""; } }
         public string WindowsPassword { get { return _windowsPassword; } set { _windowsPassword = value ?? ""; } }
-        public List<uint> EnrolledFingers { get; } = new List<uint>();
+        public FingerList EnrolledFingers { get; }
         public List<ApplicationRecord[]> Applications { get; set; } = new List<ApplicationRecord[]>();
         public string MultiFactor { get; internal set; } = "";
         /// <summary>While an extra factor is set without the backup password, the stored one is not offered.</summary>
@@ -265,6 +266,19 @@ namespace QlClr
         public void Dispose() { }
     }
 
+    /// <summary>The user's enrolled fingers: a finger enrolled, first or again, is stored on the device.</summary>
+    public class FingerList : Collection<uint>
+    {
+        private readonly UserId _owner;
+        internal FingerList(UserId owner) { _owner = owner; }
+
+        protected override void InsertItem(int index, uint finger)
+        {
+            base.InsertItem(index, finger);
+            _owner.DeletedFromDevice.Remove(finger);
+        }
+    }
+
     /// <summary>What the engine keeps of a user: one a user in the users' file, the user's own in an export.</summary>
     internal class StoredUser
     {
@@ -293,7 +307,7 @@ namespace QlClr
                 UserName = id.UserName, DomainName = id.DomainName, NotifiedUpdatesId = id.NotifiedUpdatesId,
                 DownloadedUpdatesId = id.DownloadedUpdatesId, DeletedFromDevice = id.DeletedFromDevice.OrderBy(f => f).ToList(), Enrolled = id.Data != null,
                 BackupPassword = id.Data?.BackupPassword, UseBackupPassword = id.Data == null || id.Data.UseBackupPassword, WindowsPassword = id.Data?.ProtectedWindowsPassword,
-                EnrolledFingers = id.Data?.EnrolledFingers, Applications = id.Data?.Applications, MultiFactor = id.Data?.MultiFactor, Csp = id.Data?.Csp, Pin = id.Data?.Pin
+                EnrolledFingers = id.Data?.EnrolledFingers.ToList(), Applications = id.Data?.Applications, MultiFactor = id.Data?.MultiFactor, Csp = id.Data?.Csp, Pin = id.Data?.Pin
             };
         }
 
@@ -302,14 +316,19 @@ namespace QlClr
         {
             id.NotifiedUpdatesId = NotifiedUpdatesId ?? new List<string>();
             id.DownloadedUpdatesId = DownloadedUpdatesId ?? new List<string>();
+            if (Enrolled) RestoreUser(id.Data ?? (id.Data = new User(id)));
+            else id.Data = null;
+            // After the fingers: the record's fingers deleted from the device stay deleted.
             id.DeletedFromDevice = new HashSet<uint>(DeletedFromDevice ?? new List<uint>());
-            if (!Enrolled) { id.Data = null; return; }
-            User user = id.Data ?? (id.Data = new User(id));
+        }
+
+        private void RestoreUser(User user)
+        {
             user.BackupPassword = BackupPassword;
             user.UseBackupPassword = UseBackupPassword;
             user.ProtectedWindowsPassword = WindowsPassword;
             user.EnrolledFingers.Clear();
-            user.EnrolledFingers.AddRange(EnrolledFingers ?? new List<uint>());
+            foreach (uint finger in EnrolledFingers ?? new List<uint>()) user.EnrolledFingers.Add(finger);
             user.Applications = Applications ?? new List<ApplicationRecord[]>();
             user.MultiFactor = MultiFactor ?? "";
             user.Csp = Csp ?? "";
