@@ -43,6 +43,7 @@ namespace VistaReg
 			if (args.Length < 1)
 			{
 				Application.Current.Shutdown();
+				return;
 			}
 
 			RegisterCommands();
@@ -135,7 +136,7 @@ namespace VistaReg
 				if (!_context.IsSmartFeatureDetected && !this.IsLotusFieldDetected && InfraTools.GetPolicy<int>("RememberPbwizStatus", 1) == 1)
 				{
 					RegistryKey hkeyCurrentUser = Registry.CurrentUser;
-					RegistryKey studioSettingsKey = hkeyCurrentUser.OpenSubKey("Software\\Protector Suite QL\\1.0\\settings");
+					using RegistryKey studioSettingsKey = hkeyCurrentUser.OpenSubKey("Software\\Protector Suite QL\\1.0\\settings");
 					object val = studioSettingsKey != null ? studioSettingsKey.GetValue("PbwizStatus", showFinish ? 1 : 0) : null;
 					if (val != null && val.GetType() == typeof(Int32))
 					{
@@ -623,7 +624,7 @@ namespace VistaReg
                 _context.DetectedOtpField.mFieldText = OtpTokens[OtpSelected].OtpToken.Id.ToString();
             }
           }
-          else
+          else if (_context.DetectedOtpField != null)
           {
             _context.DetectedOtpField.mFillType = PasswordBankClr.FillType.ExactFill;
             _context.DetectedOtpField.mFieldText = FilledValueInOtpField;

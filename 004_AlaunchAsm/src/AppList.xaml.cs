@@ -176,7 +176,7 @@ namespace AlaunchAsm
             this.CommandBindings.Add(new CommandBinding(OnAddPwbCmd, OnAddPwb, CanAddPwb));
             this.CommandBindings.Add(new CommandBinding(OnAddStmCmd, OnAddStm, CanAddStm));
             this.CommandBindings.Add(new CommandBinding(OnAddManCmd, OnAddMan, CanAddMan));
-            this.CommandBindings.Add(new CommandBinding(OnDeleteCmd, OnDelete));
+            this.CommandBindings.Add(new CommandBinding(OnDeleteCmd, OnDelete, CanDelete));
             this.CommandBindings.Add(new CommandBinding(OnMoveUpCmd, OnMoveUp, CanMoveUp));
             this.CommandBindings.Add(new CommandBinding(OnMoveDownCmd, OnMoveDown, CanMoveDown));
 
@@ -477,6 +477,11 @@ namespace AlaunchAsm
             }
         }
 
+        void CanDelete(object sender, CanExecuteRoutedEventArgs e)
+        {
+            e.CanExecute = (appList.SelectedIndex >= 0);
+        }
+
         void OnMoveUp(object sender, RoutedEventArgs e)
         {
             // Swaps the selection with its neighbour; CanMoveUp keeps the target index at 0 or
@@ -495,8 +500,9 @@ namespace AlaunchAsm
         }
         void CanMoveDown(object sender, CanExecuteRoutedEventArgs e)
         {
-            // With 3 records and the last one selected, 2 < 2 is false, so Move Down is disabled.
-            e.CanExecute = (appList.SelectedIndex < (appList.Items.Count - 1));
+            // With 3 records and the last one selected, 2 < 2 is false, so Move Down is disabled;
+            // with none selected (-1) it is disabled too.
+            e.CanExecute = (appList.SelectedIndex >= 0 && appList.SelectedIndex < (appList.Items.Count - 1));
         }
 
         void OnOk(object sender, RoutedEventArgs e)

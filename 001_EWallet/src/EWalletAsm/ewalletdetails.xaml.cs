@@ -150,7 +150,13 @@ namespace EWalletAsm
 			// page dirty.
 			EWalletDetails ewd = (EWalletDetails)sender;
 			if (e.OldValue != null)
+			{
 				(e.OldValue as ObservableCollection<EStuff>).CollectionChanged -= ewd.WalletItems_CollectionChanged;
+				foreach (EStuff item in e.OldValue as ObservableCollection<EStuff>)
+				{
+					item.ItemChanged -= ewd.Item_Changed;
+				}
+			}
 			if (e.NewValue != null)
 			{
 				(e.NewValue as ObservableCollection<EStuff>).CollectionChanged += ewd.WalletItems_CollectionChanged;
