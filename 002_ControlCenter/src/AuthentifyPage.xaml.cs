@@ -47,6 +47,8 @@ namespace ControlCenter
 
 		[DllImport("user32.dll")]
 		static extern IntPtr OpenInputDesktop(UInt32 dwFlags, bool fInherit, int dwDesiredAccess);
+		[DllImport("user32.dll")]
+		static extern bool CloseDesktop(IntPtr hDesktop);
 
 		public AuthentifyPage()
 		{
@@ -56,6 +58,7 @@ namespace ControlCenter
 			IntPtr hRes = OpenInputDesktop(DF_ALLOWOTHERACCOUNTHOOK, true,
 				DESKTOP_CREATEMENU | DESKTOP_CREATEWINDOW | DESKTOP_ENUMERATE | DESKTOP_HOOKCONTROL | DESKTOP_WRITEOBJECTS | DESKTOP_READOBJECTS | DESKTOP_SWITCHDESKTOP | GENERIC_WRITE);
 			_sessionLocked = (hRes == IntPtr.Zero);
+			if (hRes != IntPtr.Zero) CloseDesktop(hRes);
 			// These static subscriptions are removed only in SystemEvents_EventsThreadShutdown.
 			SystemEvents.EventsThreadShutdown += new EventHandler(SystemEvents_EventsThreadShutdown);
 			SystemEvents.SessionSwitch += new SessionSwitchEventHandler(SystemEvents_SessionSwitch);
@@ -317,6 +320,9 @@ namespace ControlCenter
 							System.Threading.Thread.Sleep(5000);
 							_dispatcher.BeginInvoke(DispatcherPriority.Normal, (DispatcherOperationCallback)delegate(Object arg2)
 							{
+								// Not while the page is left, or while locked or disconnected,
+								// where unlock or reconnect subscribes.
+								if (_currentUserId == null || _sessionLocked || _consoleDisconnected) return null;
 								mProcessName = String.Empty; // cancel processes recognized in the "identify page"
 								_currentUserId.OnGuiEvent += new QlClr.GuiEventDelegate(bioFrame_OnGuiEvent);
 								_currentUserId.OnUserVerified += new QlClr.UserReadyDelegate(bioFrame_OnUserVerified);
@@ -326,7 +332,7 @@ namespace ControlCenter
 						});
 						worker.RunWorkerAsync();
 					}
-					else
+					else if (_currentUserId != null && !_sessionLocked && !_consoleDisconnected)
 					{
 						mProcessName = String.Empty; // cancel processes recognized in the "identify page"
 						_currentUserId.OnGuiEvent += new QlClr.GuiEventDelegate(bioFrame_OnGuiEvent);

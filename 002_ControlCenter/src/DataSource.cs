@@ -90,7 +90,7 @@ namespace ControlCenter
                 }
             }
             catch (Exception)
-            {}
+            { QueryingBackPage = false; }
         }
 
         public void OnBackPage(object sender, ExecutedRoutedEventArgs e)
@@ -150,7 +150,8 @@ namespace ControlCenter
             {
                 RegistryKey root;
                 root = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Protector Suite QL\1.0\settings");
-                return (InfraTools.GetPolicy("AutoExport", (int)root.GetValue("AutoExport", 1)) == 1);
+                using (root)
+                    return (InfraTools.GetPolicy("AutoExport", (int)root.GetValue("AutoExport", 1)) == 1);
             }
             return false;
         }
@@ -170,6 +171,7 @@ namespace ControlCenter
             {
                 root = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Protector Suite QL\1.0\settings");
                 CurCount = (int)root.GetValue("ExportCoun", 0);
+                root.Close();
 
                 if (CurCount < MaxCount)
                 {
@@ -208,6 +210,7 @@ namespace ControlCenter
             {
                 root = Registry.CurrentUser.CreateSubKey(@"SOFTWARE\Protector Suite QL\1.0\settings");
                 root.SetValue("ExportCoun", CurCount);
+                root.Close();
             }
         }
 
@@ -252,7 +255,7 @@ namespace ControlCenter
 
             if (!string.IsNullOrEmpty(param))
             {
-                string[] args = param.Split(new char[] { '|' });
+                string[] args = param.Split(new char[] { '|' }, 2);
                 if (args.Length > 0)
                     path = args[0];
                 if (args.Length > 1)
@@ -499,7 +502,7 @@ namespace ControlCenter
                         statusList = _bioframe.TBXPasswordStatuses;
                     }
                     catch (Exception)
-                    { }
+                    { return false; }
 
                     _noPasswordSupported = 1;
                     foreach (TBXPasswordStatus status in statusList)
@@ -925,9 +928,9 @@ namespace ControlCenter
             get { return _hidePage; }
             set 
             {
-                OnPropertyChanged(new PropertyChangedEventArgs("HidePage"));
-
                 _hidePage = value;
+
+                OnPropertyChanged(new PropertyChangedEventArgs("HidePage"));
             }
         }
 
@@ -1374,6 +1377,7 @@ namespace ControlCenter
                    2, 0, out tokenHandle);
 
                 int lastErr = UnmanagedUtils.GetLastError();
+                new Microsoft.Win32.SafeHandles.SafeAccessTokenHandle(tokenHandle).Dispose();
 
                 // any error, except blank password failures will reask for password
                 if (!isValidPassword && (winpwd.Length > 0 || lastErr != 1327) &&

@@ -139,7 +139,7 @@ namespace ControlCenter {
                                 // Ignore it; lol what's the point?
                                 continue;
                             }
-                            foreach(MenuItem subMenuItem in mop.SubOperations.GetMenuItems())
+                            foreach(object subMenuItem in mop.SubOperations.GetMenuItems())
                                 menuItem.Items.Add(subMenuItem);                            
                         }
                         items.Add(menuItem);
@@ -278,6 +278,7 @@ namespace ControlCenter {
                 // Builds the buttons for the new set first and then listens for its changes, so
                 // later additions or removals rebuild the buttons.
                 set { 
+                    if (_operations != null) _operations.CollectionChanged -= OnOperationsChanged;
                     _operations = value;
                     OnOperationsChanged(this, null);
                     _operations.CollectionChanged += new NotifyCollectionChangedEventHandler(OnOperationsChanged);
@@ -657,19 +658,21 @@ namespace ControlCenter {
             // FilterSource throw; it is filtered before the handler is attached, so this first
             // filtering does not re-enter through CollectionChanged.
             InvalidateIds();
+            if (oldValue != null) ((DataItems)oldValue).CollectionChanged -= OnSourceCollectionChanged;
             FilterSource(newValue);
-            ((DataItems)newValue).CollectionChanged += OnSourceCollectionChanged;
+            if (newValue != null) ((DataItems)newValue).CollectionChanged += OnSourceCollectionChanged;
             base.OnItemsSourceChanged(oldValue, newValue);
         }
         // Moves the root hidden folder in/out the collection, depending on ShowRootFolder
         private void FilterSource(System.Collections.IEnumerable collection) {
             Item rootFolder = null;
             DataItems ditems = (DataItems)collection;
+            if (ditems == null) return;
             // The root is recognised only as a Folder at index 0 with Level 0.
             if (ditems.Count > 0 && ditems[0] is Folder && ((Folder)ditems[0]).Level == 0) rootFolder = ditems[0];
             // Hiding removes the root from the source and keeps it in _hiddenRoot; showing puts
             // the kept root back at index 0. Once the handler is attached, both edits raise
-            // CollectionChanged, which calls this method again on the changed collection.
+            // CollectionChanged, which calls this method again, later, on the changed collection.
             if (!ShowRootFolder && rootFolder != null) { ditems.Remove(rootFolder); _hiddenRoot = rootFolder; }
             else if (ShowRootFolder && rootFolder == null && _hiddenRoot != null) { ditems.Insert(0, _hiddenRoot); _hiddenRoot = null; }
             // Every visible item gets the hidden flag, which shifts its indentation one level left
@@ -679,8 +682,9 @@ namespace ControlCenter {
         }
         private void OnSourceCollectionChanged(object sender, NotifyCollectionChangedEventArgs e) {
             // Any change to the source, including the ones FilterSource makes itself, reapplies
-            // the filter.
-            FilterSource(ItemsSource);
+            // the filter once the change has been reported, since the source may not be changed
+            // while it reports one to the list's own view.
+            Dispatcher.BeginInvoke(new Action(() => FilterSource(ItemsSource)));
         }
 
         // Context menu logic
@@ -964,7 +968,7 @@ namespace ControlCenter {
         /// </summary>
         private void InvalidateContextMenus() {
             if (EmptyAreaOperations != null) EmptyAreaOperations.InvalidateContextMenu(HasIconsInContextMenu);
-            foreach (Item item in ItemsSource) item.Operations.InvalidateContextMenu(HasIconsInContextMenu);
+            if (ItemsSource != null) foreach (Item item in ItemsSource) item.Operations.InvalidateContextMenu(HasIconsInContextMenu);
         }
         // Selection hacks
         public void SaveSelectedItems() {

@@ -179,7 +179,8 @@ namespace ControlCenter
             {
                 // Int32Rect.Empty converts the whole icon, and null size options keep its native
                 // pixel size.
-                return Imaging.CreateBitmapSourceFromHIcon(System.Drawing.Icon.ExtractAssociatedIcon(sAppFilePath).Handle, Int32Rect.Empty, null);
+                using (System.Drawing.Icon icon = System.Drawing.Icon.ExtractAssociatedIcon(sAppFilePath))
+                    return Imaging.CreateBitmapSourceFromHIcon(icon.Handle, Int32Rect.Empty, null);
             }
             catch (Exception)
             {

@@ -68,7 +68,7 @@ public static class InfraTools
       StringBuilder sb = new StringBuilder();
       byte[] buf = new byte[8192];
       HttpWebRequest req = (HttpWebRequest)WebRequest.Create(uri);
-      HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
+      using HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
       Stream resStream = resp.GetResponseStream();
       String tempString = null;
       int count;
@@ -210,7 +210,7 @@ public static class InfraTools
       WebRequest req = WebRequest.Create(uri.ToString());
       // ContentLength is -1 when the server sends no length. That skips both the zero-length check
       // and the read cap below.
-      WebResponse resp = req.GetResponse();
+      using WebResponse resp = req.GetResponse();
 
       // Validate size
       if (resp.ContentLength == 0) return null;
@@ -238,7 +238,8 @@ public static class InfraTools
       // if the stream ends early.
       byte[] buffer = received.ToArray();
 
-      // Clean up
+      // Clean up; the content type is read first, since a closed response no longer gives it
+      string contentType = resp.ContentType;
       resp.Close();
 
       if (checkForGoogleIcon) // General icons - check default google icon
@@ -261,23 +262,25 @@ public static class InfraTools
       System.Drawing.Image orig = null;
 
       // Special handing for icons that would have distorted quality if converted directly in PNG format
-      if (((ICollection<string>)_iconTypes).Contains(resp.ContentType))
+      if (((ICollection<string>)_iconTypes).Contains(contentType))
       {
         System.Drawing.Icon icon;
 
         // Icon may have multiple scales (16x16, 32x32). We want 32x32 if present.
         try { icon = new System.Drawing.Icon(stream, new System.Drawing.Size(32, 32)); }
-        catch (Exception) { icon = new System.Drawing.Icon(stream); }
+        catch (Exception) { stream.Seek(0, SeekOrigin.Begin); icon = new System.Drawing.Icon(stream); }
 
         // The 32x32 size is requested first. If that constructor throws, the icon is rebuilt with
-        // its default size. Both attempts read from the same MemoryStream.
+        // its default size. Both attempts read the same MemoryStream from its start.
         orig = icon.ToBitmap();
+        icon.Dispose();
       }
       else orig = System.Drawing.Image.FromStream(stream);
 
       // Save to PNG in memory stream
       MemoryStream png = new MemoryStream();
       orig.Save(png, System.Drawing.Imaging.ImageFormat.Png);
+      orig.Dispose();
 
       // Load PNG bitmap
       BitmapImage imgSource = new BitmapImage();
@@ -557,7 +560,7 @@ public static class InfraTools
     string MUI_KEY = Constants.MUI_KEY;
 
     //Is there an override for this locale in groupp policy?
-    RegistryKey rootMuiKey = rootLocalMachine.OpenSubKey (MUI_KEY);
+    using RegistryKey rootMuiKey = rootLocalMachine.OpenSubKey (MUI_KEY);
 
 		// When the MUI key is missing, defaultString is returned unchanged. When it exists, the
 		// locale subkey takes precedence and the root key is consulted only if no subkey name
@@ -577,7 +580,8 @@ public static class InfraTools
 				// gives null for a value stored as a non-string type such as a DWORD.
 				if (currentKey == hexLCID)
 					// Found the matching key. Overwrite the default value with any set via group policy.
-                    return rootMuiKey.OpenSubKey(currentKey).GetValue(name, defaultString) as string;
+                    using (RegistryKey localeKey = rootMuiKey.OpenSubKey(currentKey))
+                        return localeKey.GetValue(name, defaultString) as string;
 			}
 
 			// Check the root level
@@ -813,6 +817,7 @@ public static class InfraTools
     if (key != null)
     {
       Object val = key.GetValue(name);
+      key.Close();
       // The stored value is unboxed straight to T, so T must match the registry type exactly. A
       // DWORD comes back as int, and a REG_SZ as string.
       if (val != null)
@@ -834,6 +839,7 @@ public static class InfraTools
       // Values are written only when the per-user settings key already exists. The key is never
       // created, so on a system without it the call does nothing.
       key.SetValue(name, value);
+      key.Close();
     }
   }
 
@@ -851,6 +857,7 @@ public static class InfraTools
     if (key != null)
     {
       Object val = key.GetValue(name);
+      key.Close();
       if (val != null)
         return (T)val;
     }
@@ -861,6 +868,7 @@ public static class InfraTools
     if (key != null)
     {
       Object val = key.GetValue(name);
+      key.Close();
       if (val != null)
         return (T)val;
     }
@@ -872,6 +880,7 @@ public static class InfraTools
       // Passing defaultValue here means that, once the settings key exists, a missing value
       // returns the default through this branch rather than through the final return.
       Object val = key.GetValue(name, defaultValue, RegistryValueOptions.None);
+      key.Close();
       if (val != null)
         return (T)val;
     }
@@ -893,6 +902,7 @@ public static class InfraTools
     if (key != null)
     {
       Object val = key.GetValue(name);
+      key.Close();
       if (val != null)
         return true;
     }
@@ -903,6 +913,7 @@ public static class InfraTools
     if (key != null)
     {
       Object val = key.GetValue(name);
+      key.Close();
       if (val != null)
         return true;
     }

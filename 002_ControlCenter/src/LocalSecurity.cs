@@ -46,7 +46,7 @@ namespace ControlCenter
             if( css.isCssPresent )
                if (css.IsCSSLogon() || css.IsTVTGina()) return false; // We should not try to deal with logon in this case
 
-            RegistryKey key = Registry.LocalMachine.OpenSubKey(Constants.LOGON_KEY, true);
+            using RegistryKey key = Registry.LocalMachine.OpenSubKey(Constants.LOGON_KEY, true);
             // A missing GINA value reads as an empty string, which drives both the backup decision
             // and the warning below.
             string prevGina = key.GetValue(Constants.GINA_VALUE, "") as string;
@@ -252,7 +252,7 @@ namespace ControlCenter
                                 TLogonType type = (TLogonType )_changes[key];
                                 // Opened read-only, only to check the account values that decide
                                 // the FUS prompt below.
-                                RegistryKey winlogon = Registry.LocalMachine.OpenSubKey(Constants.LOGON_KEY);
+                                using RegistryKey winlogon = Registry.LocalMachine.OpenSubKey(Constants.LOGON_KEY);
                                 switch (type)
                                 {
                                     case TLogonType.FINGEPRINT:
@@ -277,7 +277,7 @@ namespace ControlCenter
                                                 start2.Arguments = "shell32.dll,Control_RunDLL nusrmgr.cpl";
                                                 start2.Verb = "open";
                                                 start2.UseShellExecute = true;
-                                                Process p = new Process();
+                                                using Process p = new Process();
                                                 p.StartInfo = start2;
                                                 p.Start();
                                             }
@@ -315,14 +315,23 @@ namespace ControlCenter
                         // Configure security levels
                         case "_AdminSecurity":
                             {
-                                // Both levels are set in one call, and only when a user level
-                                // entry is also pending; otherwise this case writes nothing.
+                                // Both levels are set in one call; a user level that is not
+                                // pending keeps its current value.
                                 uint admin = (uint)_changes[key];
                                 if (_changes.ContainsKey("_" + Constants.UserSecurity))
                                 {
                                     uint user = (uint)_changes["_" + Constants.UserSecurity];
                                     _sett.SetSecurity(admin, user);
                                 }
+                                else _sett.SetSecurity(admin, UserSecurity);
+                                break;
+                            }
+                        case "_UserSecurity":
+                            {
+                                // Alone, the user level is set with the current admin level; with
+                                // an admin level pending, that case sets both.
+                                if (!_changes.ContainsKey("_" + Constants.AdminSecurity))
+                                    _sett.SetSecurity(AdminSecurity, (uint)_changes[key]);
                                 break;
                             }
                         case "_DeviceLock":
@@ -378,7 +387,8 @@ namespace ControlCenter
                 if (InfraTools.GetPolicy<string>(Constants.PSLOGON, "0") == "1")
                 {
                     RegistryKey key = Registry.LocalMachine;
-                    string gina = key.OpenSubKey(Constants.LOGON_KEY).GetValue(Constants.GINA_VALUE, "") as string;
+                    using RegistryKey winlogon = key.OpenSubKey(Constants.LOGON_KEY);
+                    string gina = winlogon.GetValue(Constants.GINA_VALUE, "") as string;
                     bool isUs = gina.Equals(Constants.OUR_LOGON, StringComparison.InvariantCultureIgnoreCase);
                     if (isUs || !IsFUSPossible)
                         return TLogonType.FINGEPRINT;
@@ -636,7 +646,7 @@ namespace ControlCenter
         public uint AdminSecurity
         {
             // Read live from the BioFrame. The new value waits in the table under an underscore
-            // key until Save, which writes it only together with a pending user level.
+            // key until Save, which writes it with the user level.
             get { return _bioFrame.GetSecurity(true); }
             set { _changes["_" + Constants.AdminSecurity] = value; }
         }

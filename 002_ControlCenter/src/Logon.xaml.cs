@@ -404,6 +404,7 @@ namespace ControlCenter
                         POAInfo win = new POAInfo();
                         win.ShowDialog();
                     }
+                    if (RKsettings != null) RKsettings.Close();
                 }
                 IsDirty = true;
             }

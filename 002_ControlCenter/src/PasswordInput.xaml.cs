@@ -196,8 +196,8 @@ namespace ControlCenter
     /// </summary>
     private int _leftButtonDownTime;
     /// <summary>
-    /// Value of Text just before the PasswordBox last replaced it; put back into the PasswordBox
-    /// when the box becomes visible.
+    /// Value of Text just before the PasswordBox last replaced it; once it is non-empty, the
+    /// PasswordBox gets the current Text back when the box becomes visible.
     /// </summary>
     private string _lastPassword;
     /// <summary>
@@ -348,11 +348,11 @@ namespace ControlCenter
     /// </summary>
      private void OnIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
      {
-        // On becoming visible with a saved non-empty value, the box gets that value back. Its
-        // PasswordChanged handler then writes it to Text if it differs.
+        // On becoming visible with a saved non-empty value, the box gets the current Text back,
+        // so the edits made since are kept.
         if ((bool)e.NewValue && _lastPassword != null && _lastPassword.Length > 0)
         {
-          passwordBox.Password = _lastPassword;
+          passwordBox.Password = Text ?? "";
         }
      }
 

@@ -78,8 +78,8 @@ namespace ControlCenter
           File.Exists(SoundFile) == true)
       {
         FileInfo fi = new FileInfo(SoundFile);
-        // Exact, case-sensitive comparison: "a.wav" passes but "a.WAV" does not.
-        if (fi.Extension == ".wav")
+        // Compared as Windows does, ignoring case: "a.wav" and "a.WAV" both pass.
+        if (string.Equals(fi.Extension, ".wav", StringComparison.OrdinalIgnoreCase))
         {
           return true;
         }
@@ -106,7 +106,8 @@ namespace ControlCenter
       _wmpControlDisabled = false;
 
       /// Disable the player when the wmplayer.ocx type library is not registered.
-      if (Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"TypeLib\{6BF52A50-394A-11D3-B153-00C04F79FAA6}") == null)
+      using Microsoft.Win32.RegistryKey typeLib = Microsoft.Win32.Registry.ClassesRoot.OpenSubKey(@"TypeLib\{6BF52A50-394A-11D3-B153-00C04F79FAA6}");
+      if (typeLib == null)
         _wmpControlDisabled = true;
     }
 

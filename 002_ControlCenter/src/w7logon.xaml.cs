@@ -628,6 +628,7 @@ namespace ControlCenter
                         POAInfo pi = new POAInfo();
                         pi.ShowDialog();
                     }
+                    if (key != null) key.Close();
                 }
 
                 IsDirty = true;
