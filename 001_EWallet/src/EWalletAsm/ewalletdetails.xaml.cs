@@ -21,7 +21,6 @@ using System.Windows.Media.Imaging;
 
 using ControlCenter;
 using ControlCenter.Controls;
-using EWalletAsm;
 using EWallet.Properties;
 
 namespace EWalletAsm
@@ -33,13 +32,13 @@ namespace EWalletAsm
 	{
 		public delegate void ItemChangedHandler(EStuff item);
 		/// <summary>
-		/// The event is backed by the private delegate c, so each property setter can invoke the
-		/// subscribers directly.
+		/// The event is backed by the private delegate _itemChanged, so each property setter can
+		/// invoke the subscribers directly.
 		/// </summary>
 		public event ItemChangedHandler ItemChanged
 		{
-			add { c += value; }
-			remove { c -= value; }
+			add { _itemChanged += value; }
+			remove { _itemChanged -= value; }
 		}
 
 		public EStuff()
@@ -61,7 +60,7 @@ namespace EWalletAsm
 		/// Holds the ItemChanged subscribers and is null while there are none, which is why each
 		/// setter checks it first.
 		/// </summary>
-		private ItemChangedHandler c;
+		private ItemChangedHandler _itemChanged;
 
 		string _name;
 		public string Name
@@ -71,8 +70,8 @@ namespace EWalletAsm
 			{
 				// The change is reported even when the new value equals the old one.
 				_name = value;
-				if(c != null)
-					c(this);
+				if(_itemChanged != null)
+					_itemChanged(this);
 			}
 		}
 
@@ -83,8 +82,8 @@ namespace EWalletAsm
 			set
 			{
 				_value = value;
-				if (c != null)
-					c(this);
+				if (_itemChanged != null)
+					_itemChanged(this);
 			}
 		}
 
@@ -95,8 +94,8 @@ namespace EWalletAsm
 			set
 			{
 				_guid = value;
-				if (c != null)
-					c(this);
+				if (_itemChanged != null)
+					_itemChanged(this);
 			}
 		}
 	}
@@ -121,7 +120,7 @@ namespace EWalletAsm
 		/// The property is registered under the name "WalletItems", which matches the CLR wrapper
 		/// and the ListView ItemsSource binding.
 		/// </summary>
-		public static DependencyProperty ItemsProperty = DependencyProperty.Register(
+		public static DependencyProperty WalletItemsProperty = DependencyProperty.Register(
 			"WalletItems",
 			typeof(ObservableCollection<EStuff>),
 			typeof(EWalletDetails),
@@ -198,8 +197,8 @@ namespace EWalletAsm
 
 		public ObservableCollection<EStuff> WalletItems
 		{
-			get { return (ObservableCollection<EStuff>)GetValue(ItemsProperty); }
-			set { SetValue(ItemsProperty, value); }
+			get { return (ObservableCollection<EStuff>)GetValue(WalletItemsProperty); }
+			set { SetValue(WalletItemsProperty, value); }
 		}
 
 		public bool NewItem
@@ -255,7 +254,7 @@ namespace EWalletAsm
 							ds.GetPage("Settings").GetName() + "|Settings/\r" +
 							"/" + ds.GetPage("Help").GetName() + "|Help/";
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 			// This runs after the resets in IsChangePossible and Apply, which pass through
@@ -327,7 +326,7 @@ namespace EWalletAsm
 			return null;
 		}
 
-		public void LinkFired(byte nbumber)
+		public void LinkFired(byte number)
 		{
 		}
 
@@ -417,10 +416,8 @@ namespace EWalletAsm
 			// to save ewallet, not only items need to be written. Identities may have changed
 			DataSource ds = (DataSource)this.DataContext;
 			// The EWallet page must apply too, so that changes outside the entries are written.
-			object ewpage = ds.GetPage("EWallet");
-			if (ewpage is EWallet)
+			if (ds.GetPage("EWallet") is EWallet ew)
 			{
-				EWallet ew = ewpage as EWallet;
 				ew.IsDirty = !ew.Apply();
 			}
 			return true;
@@ -456,7 +453,7 @@ namespace EWalletAsm
 				// Passing true asks the clipboard to keep the data after the application exits.
 				Clipboard.SetDataObject(data, true);
 			}
-			catch (Exception e1)
+			catch (Exception)
 			{
 			}
 		}
@@ -483,7 +480,7 @@ namespace EWalletAsm
 				if (iped != null)
 					iped.StartInPlaceEditing();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}
@@ -496,7 +493,7 @@ namespace EWalletAsm
 				if (iped != null)
 					iped.StartInPlaceEditing();
 			}
-			catch (Exception ex)
+			catch (Exception)
 			{
 			}
 		}
@@ -560,12 +557,12 @@ namespace EWalletAsm
 			// click.
 			_leftButtonDownTime = Environment.TickCount;
 
-			InPlaceEditBox kulle1;
-			kulle1 = InPlaceEditBox.FindInListView(lv, _dragDropCandidate, 1, "nameBox");
-			InPlaceEditBox kulle2 = InPlaceEditBox.FindInListView(lv, _dragDropCandidate, 2, "valueBox");
-      			// While a name or value box of that row is in edit mode, no drag starts, so mouse
-      			// moves can select text instead.
-      			if ((kulle1 != null && kulle1.IsEditing) || (kulle2 != null && kulle2.IsEditing))
+			InPlaceEditBox nameBox;
+			nameBox = InPlaceEditBox.FindInListView(lv, _dragDropCandidate, 1, "nameBox");
+			InPlaceEditBox valueBox = InPlaceEditBox.FindInListView(lv, _dragDropCandidate, 2, "valueBox");
+			// While a name or value box of that row is in edit mode, no drag starts, so mouse
+			// moves can select text instead.
+			if ((nameBox != null && nameBox.IsEditing) || (valueBox != null && valueBox.IsEditing))
 				_dragDropCandidate = null;
 		}
 
@@ -609,7 +606,6 @@ namespace EWalletAsm
 
 		private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			ListView lv = sender as ListView;
 			// Only a swap from one row to another changes the bold names. A first selection or a
 			// cleared selection has an empty side and is skipped.
 			if (e.AddedItems.Count == 1 && e.RemovedItems.Count == 1)
@@ -622,19 +618,19 @@ namespace EWalletAsm
 		{
 			if (resetItem != null)
 			{
-				InPlaceEditBox kulle2;
+				InPlaceEditBox resetBox;
 				// Column 1 holds the name box, so only the entry's name is set to normal or bold
 				// weight.
-				kulle2 = InPlaceEditBox.FindInListView(listView, resetItem, 1, "nameBox");
-				if (kulle2 != null)
-					kulle2.FontWeight = FontWeights.Normal;
+				resetBox = InPlaceEditBox.FindInListView(listView, resetItem, 1, "nameBox");
+				if (resetBox != null)
+					resetBox.FontWeight = FontWeights.Normal;
 			}
 			if (setItem != null)
 			{
-				InPlaceEditBox kulle1;
-				kulle1 = InPlaceEditBox.FindInListView(listView, setItem, 1, "nameBox");
-				if (kulle1 != null)
-					kulle1.FontWeight = FontWeights.Bold;
+				InPlaceEditBox setBox;
+				setBox = InPlaceEditBox.FindInListView(listView, setItem, 1, "nameBox");
+				if (setBox != null)
+					setBox.FontWeight = FontWeights.Bold;
 			}
 		}
 
@@ -683,7 +679,7 @@ namespace EWalletAsm
 
 				bool? dr = dlg.ShowDialog();
 				// Setting Icon marks the page dirty; a cancelled dialog leaves the icon unchanged.
-				if (dr == true && dr != null)
+				if (dr == true)
 					Icon = dlg.SelectedIcon;					
 			}
 		}
