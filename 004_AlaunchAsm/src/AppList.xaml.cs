@@ -358,11 +358,10 @@ namespace AlaunchAsm
                 appList.SelectedIndex = appList.Items.Count - 1;
                 appList.Focus();
 
-                this.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Input,
-                    new ThreadStart(() =>
-                    {
-                        (appList.SelectedItem as AppRecord).titleField.Focus();
-                    }));
+                Dispatcher.BeginInvoke(DispatcherPriority.Input, new ThreadStart(() =>
+                {
+                    (appList.SelectedItem as AppRecord).titleField.Focus();
+                }));
 
                 // Reevaluate
                 OnPropertyChanged("CanAddRecord");
@@ -538,12 +537,11 @@ namespace AlaunchAsm
         }
 
         /// <summary>
-        /// Button_2 is the OK button in this window's layout, so it gets focus whenever visibility
-        /// changes.
+        /// The OK button gets focus whenever visibility changes.
         /// </summary>
         void OnVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            FocusHelper.Focus(Button_2);
+            FocusHelper.Focus(okButton);
         }
     }
 }

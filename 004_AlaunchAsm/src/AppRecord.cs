@@ -14,8 +14,8 @@ namespace AlaunchAsm
 {
     public class AppRecord : UserControl
     {
-        public TextBox titleField = new TextBox { Width = 160, Margin = new System.Windows.Thickness(2) };
-        private readonly TextBox _fileField = new TextBox { Width = 240, Margin = new System.Windows.Thickness(2) };
+        public TextBox titleField = new TextBox { Width = 160, Margin = new Thickness(2) };
+        private readonly TextBox _fileField = new TextBox { Width = 240, Margin = new Thickness(2) };
         /// <summary>AppList hands in its launcher; a record needs nothing of it.</summary>
         public AppRecord(AppLauncher launcher)
         {
