@@ -10,10 +10,7 @@ using PasswordBankAsm;
 using System;
 using System.Threading;
 using System.Windows;
-using System.Windows.Markup;
 using System.Windows.Threading;
-using Microsoft.VisualBasic;
-using System.Web;
 
 namespace VistaReg
 {

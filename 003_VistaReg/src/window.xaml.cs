@@ -11,13 +11,11 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using VistaReg;
 using ControlCenter;
 using System.Windows.Input;
 using PasswordBankAsm;
 using Microsoft.VisualBasic;
 using System.Diagnostics;
-using System.Drawing;
 using Microsoft.Win32;
 
 namespace VistaReg
@@ -263,7 +261,7 @@ namespace VistaReg
 		public bool IsFinishEnabled
 		{
             // IsChecked is a bool?, so an indeterminate (null) state counts as unchecked.
-            get { return page_welcome_finish.IsChecked == true ? true : false; }
+            get { return page_welcome_finish.IsChecked == true; }
 		}
 
 		public System.Windows.Media.Imaging.BitmapSource LotusIcon
@@ -391,7 +389,7 @@ namespace VistaReg
 		/// <summary>
 		/// Lets another page replace the field list shown here.
 		/// </summary>
-		public void SetSumary(SummaryData summary)
+		public void SetSummary(SummaryData summary)
 		{
 		  	lvFields.ItemsSource = summary;
 		}
@@ -457,7 +455,7 @@ namespace VistaReg
 		public bool IsSpgUsed
 		{
             get {
-            return radioSpg.IsChecked == true ? true : false;
+            return radioSpg.IsChecked == true;
             }
 		}
 
@@ -581,7 +579,7 @@ namespace VistaReg
 
 		public bool IsOtpUsed
 		{
-            get { return radioOtp.IsChecked == true ? true : false; }
+            get { return radioOtp.IsChecked == true; }
 		}
 
 		public bool IsOtpUserIdUsed
