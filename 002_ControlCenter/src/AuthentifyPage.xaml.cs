@@ -173,7 +173,7 @@ namespace ControlCenter
 		public Array GetLinks() { return new string[10]; }
 		public BitmapSource GetIcon() { return null; }
 		public BitmapSource GetIcon2() { return null; }
-		public void LinkFired(byte nbumber) { }
+		public void LinkFired(byte number) { }
 		public PagePresenter GetPresenter() { return PagePresenterObject; }
 		public void Initialize(DataSource ds) { DataContext = ds; _ds = ds; }
 		/// <summary>

@@ -123,7 +123,7 @@ namespace ControlCenter
 				if (MainWindow.BackPageCmd.CanExecute(null)) MainWindow.BackPageCmd.Execute(null);
 			}
 
-            FocusHelper.Focus(Button_3);  //focus
+            FocusHelper.Focus(applyButton);  //focus
         }
 
         public void OnActivated(IPage lastPage)
@@ -204,7 +204,7 @@ namespace ControlCenter
         public BitmapSource GetIcon2()
         { return null; }
 
-        public void LinkFired(byte nbumber)
+        public void LinkFired(byte number)
         {
         }
         public PagePresenter GetPresenter()
@@ -272,7 +272,7 @@ namespace ControlCenter
 
         private void OnIsVisible(object sender, DependencyPropertyChangedEventArgs e)
         {
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(applyButton);
         }
 
         #region IPage Members

@@ -831,8 +831,8 @@ namespace ControlCenter {
             // PointFromScreen. The walk climbs Parent or, for template parts, TemplatedParent, and
             // stops at the first ListBoxItem or at any element that is not a FrameworkElement.
             System.Drawing.Point mouse = System.Windows.Forms.Control.MousePosition;
-            Point mtest = new Point(mouse.X, mouse.Y);
-            HitTestResult hit = VisualTreeHelper.HitTest(this, this.PointFromScreen(mtest));
+            Point screenPoint = new Point(mouse.X, mouse.Y);
+            HitTestResult hit = VisualTreeHelper.HitTest(this, this.PointFromScreen(screenPoint));
             // HitTest returns null when nothing is under the point.
             if (hit == null || hit.VisualHit == null) return null;
             for (FrameworkElement element = hit.VisualHit as FrameworkElement; element != null;

@@ -266,9 +266,9 @@ namespace ControlCenter
                     return null;
                 }), null);
             }
-            // Button_1 is a zero-size transparent button in the layout; this runs on the calling
+            // FocusHelperButton is a zero-size transparent button in the layout; this runs on the calling
             // thread after each event.
-            FocusHelper.Focus(Button_1);
+            FocusHelper.Focus(FocusHelperButton);
         }
 
         public void LinkFired(byte number)
@@ -417,16 +417,16 @@ namespace ControlCenter
 
         private void OnIsVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Returns keyboard focus to the hidden Button_1 whenever the page's visibility
+            // Returns keyboard focus to the hidden FocusHelperButton whenever the page's visibility
             // changes.
-            FocusHelper.Focus(Button_1);
+            FocusHelper.Focus(FocusHelperButton);
         }
 
-        private void OnIsVisibilityChanged2(object sender, RoutedEventArgs e)
+        private void OnReplayClick(object sender, RoutedEventArgs e)
         {
             // Wired to both Replay buttons; their clicks also restart the animation storyboards
             // through the XAML triggers.
-            FocusHelper.Focus(Button_1);
+            FocusHelper.Focus(FocusHelperButton);
         }
     }
 }

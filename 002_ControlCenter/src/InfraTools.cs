@@ -934,7 +934,7 @@ public static class InfraTools
       {
         // Value.Equals(code) compares boxed values by type as well. An ERRCODE stored as int never
         // matches a uint code even when the numbers are equal.
-        if (entry.Key.Equals((object)"ERRCODE") && entry.Value.Equals(code))
+        if (entry.Key.Equals("ERRCODE") && entry.Value.Equals(code))
           return true;
       }
     }
@@ -1027,17 +1027,17 @@ public static class InfraTools
       foreach (System.Collections.DictionaryEntry entry in e2.Data)
       {
         // ERRCODE values must be boxed as uint for these comparisons to match.
-        if (entry.Key.Equals((object)"ERRCODE") && entry.Value.Equals((uint)DPFPDD_ERROR.DPFPDD_E_CANCELED))
+        if (entry.Key.Equals("ERRCODE") && entry.Value.Equals((uint)DPFPDD_ERROR.DPFPDD_E_CANCELED))
         {
           fCancel = true;
           break;
         }
-        if (entry.Key.Equals((object)"ERRCODE") && entry.Value.Equals((uint)DPFPDD_ERROR.DPFPDD_E_TIMEOUT))
+        if (entry.Key.Equals("ERRCODE") && entry.Value.Equals((uint)DPFPDD_ERROR.DPFPDD_E_TIMEOUT))
         {
           fTimeout = true;
           break;
         }
-        if (entry.Key.Equals((object)"ERRCODE") && entry.Value.Equals((uint)DPFPDD_ERROR.DPFPDD_E_CAPTURE_CANCELED))
+        if (entry.Key.Equals("ERRCODE") && entry.Value.Equals((uint)DPFPDD_ERROR.DPFPDD_E_CAPTURE_CANCELED))
         {
           canceled = true;
           break;
@@ -1330,7 +1330,7 @@ public class StringConverter : IValueConverter
     {
         if (value == null)
             return false;
-        return (((string)value).Length == 0) ? false : true;
+        return ((string)value).Length != 0;
     }
 
     public Object ConvertBack(Object value, Type targetType, Object parameter, System.Globalization.CultureInfo culture)

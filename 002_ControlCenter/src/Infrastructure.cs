@@ -106,7 +106,7 @@ namespace ControlCenter
             return result;
         }
 
-        public static OSVERSIONINFOEX GetVerion()
+        public static OSVERSIONINFOEX GetVersion()
         {
             OSVERSIONINFOEX info = new OSVERSIONINFOEX();
             info.dwOSVersionInfoSize = Marshal.SizeOf(typeof(OSVERSIONINFOEX));

@@ -2,7 +2,7 @@
  * Turns a marked-up instruction string into a FlowDocument of paragraphs, plain runs and
  * hyperlinks, and reports link clicks as a bubbling routed event. Setting Instruction runs
  * OnInstructionChange, which updates IsNotEmpty and stores the built document in
- * IntructionDocumentProperty. Each hyperlink executes the shared LinkActivated command with its
+ * InstructionDocumentProperty. Each hyperlink executes the shared LinkActivated command with its
  * target as the parameter. The constructor binds that command to LinkActivate, which raises
  * LinkActivatedEvent carrying the target string.
  */
@@ -18,7 +18,7 @@ using System.Windows.Markup;
 namespace ControlCenter {
     public class Instructions : Control {
         public static DependencyProperty InstructionProperty;
-        public static DependencyProperty IntructionDocumentProperty;
+        public static DependencyProperty InstructionDocumentProperty;
         public static DependencyProperty IsNotEmptyProperty;
         public static readonly ICommand LinkActivated;
         public static readonly RoutedEvent LinkActivatedEvent;
@@ -27,9 +27,9 @@ namespace ControlCenter {
             get { return (bool) GetValue(IsNotEmptyProperty); }
             set { SetValue(IsNotEmptyProperty, value); }
         }
-        public string IntructionDocument {
-            get { return (string) GetValue(IntructionDocumentProperty); }
-            set { SetValue(IntructionDocumentProperty, value); }
+        public string InstructionDocument {
+            get { return (string) GetValue(InstructionDocumentProperty); }
+            set { SetValue(InstructionDocumentProperty, value); }
         }
         public string Instruction {
             get { return (string) GetValue(InstructionProperty); }
@@ -90,7 +90,7 @@ namespace ControlCenter {
             // with a carriage-return segment.
             doc.Blocks.Add(par);
 
-            sender.SetValue(IntructionDocumentProperty, doc);
+            sender.SetValue(InstructionDocumentProperty, doc);
 
             return;
         }
@@ -99,7 +99,7 @@ namespace ControlCenter {
                 typeof(String), typeof(Instructions),
                 new PropertyMetadata(
                   new PropertyChangedCallback(OnInstructionChange)));
-            IntructionDocumentProperty = DependencyProperty.Register("IntructionDocument",
+            InstructionDocumentProperty = DependencyProperty.Register("InstructionDocument",
                 typeof(FlowDocument), typeof(Instructions));
             IsNotEmptyProperty = DependencyProperty.Register("IsNotEmpty",
                 typeof(bool), typeof(Instructions));

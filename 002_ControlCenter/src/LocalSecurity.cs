@@ -439,7 +439,7 @@ namespace ControlCenter
                     && Environment.OSVersion.Version.Minor >= 1)) // XP and following
                 {
                     if (string.IsNullOrEmpty(UnmanagedUtils.GetJoinedDomain()) &&
-                         UnmanagedUtils.GetVerion().wProductType == 1 &&
+                         UnmanagedUtils.GetVersion().wProductType == 1 &&
                          Environment.OSVersion.Version.Major < 6)
                         return true;
                 }
@@ -532,7 +532,7 @@ namespace ControlCenter
             get
             {
                 // Only a stored 1 counts as secure; a missing value reads as 0.
-                return ((InfraTools.GetPolicy<int>(Constants.AntispoofingLevel, 0) == 1) ? true : false);
+                return (InfraTools.GetPolicy<int>(Constants.AntispoofingLevel, 0) == 1);
             }
             set
             {

@@ -4,7 +4,7 @@
  * name. User changes mark the page dirty through the change handlers. Apply writes the fields
  * back, saves them and offers a restart when Save reports a change. Without a valid licence, the
  * TBX and POA flags are cleared on both the DataSource and its BioFrame, and the checkbox handlers
- * undo any attempt to turn them on. _isInitailizing makes those handlers return early while values
+ * undo any attempt to turn them on. _isInitializing makes those handlers return early while values
  * are being loaded.
  */
 namespace ControlCenter
@@ -25,15 +25,15 @@ namespace ControlCenter
 
     public partial class Logon : UserControl, IPage, INotifyPropertyChanged {
         /// <summary>
-        /// _isInitailizing stays true while InitializeComponent runs, so checkbox events raised
+        /// _isInitializing stays true while InitializeComponent runs, so checkbox events raised
         /// during XAML load return early. They would otherwise cast a DataContext that Initialize
         /// has not yet assigned.
         /// </summary>
         public Logon() {
-            _isInitailizing = true;
+            _isInitializing = true;
             _isDirty = false;
             InitializeComponent();
-            _isInitailizing = false;
+            _isInitializing = false;
         }
 
         public bool NeedsUserVerified() {
@@ -218,10 +218,10 @@ namespace ControlCenter
             // While the flag is set, the Checked events raised through the bound TBX and POA
             // checkboxes return early, without dialogs or dirtiness. IsDirty is cleared afterwards
             // so that loading does not count as an edit.
-            _isInitailizing = true;
+            _isInitializing = true;
             IsTBXEnabled = ds.Settings.IsTBXEnabled;
             IsPOAEnabled = ds.Settings.IsPOAEnabled;
-            _isInitailizing = false;
+            _isInitializing = false;
             IsDirty = false;
         }
 
@@ -356,7 +356,7 @@ namespace ControlCenter
         /// shown. With a licence, the change simply marks the page dirty.
         /// </summary>
         private void OnPbaChange(object sender, RoutedEventArgs e) {
-            if (_isInitailizing)
+            if (_isInitializing)
                 return;
 
             DataSource ds = (DataSource)DataContext;
@@ -380,7 +380,7 @@ namespace ControlCenter
         /// value of that name is nonzero. A missing registry key counts as not suppressed.
         /// </summary>
         private void OnPoaChange(object sender, RoutedEventArgs e) {
-            if (_isInitailizing)
+            if (_isInitializing)
                 return;
 
             DataSource ds = (DataSource)DataContext;
@@ -523,7 +523,7 @@ namespace ControlCenter
         /// This flag is true during construction and during the TBX/POA load in OnActivated; the
         /// change handlers test it to ignore programmatic updates.
         /// </summary>
-        private bool _isInitailizing;
+        private bool _isInitializing;
 
 
         /// <summary>

@@ -521,7 +521,7 @@ namespace ControlCenter
         /// <summary>
         /// On each visibility change, moves focus to the factor list.
         /// </summary>
-        private void OnVidibilityChange(object sender, DependencyPropertyChangedEventArgs e)
+        private void OnVisibilityChange(object sender, DependencyPropertyChangedEventArgs e)
         {
             FocusHelper.Focus(_listBox);
         }

@@ -398,7 +398,7 @@ namespace ControlCenter
 			return null;
 		}
 
-		public void LinkFired(byte nbumber)
+		public void LinkFired(byte number)
 		{
 		}
 

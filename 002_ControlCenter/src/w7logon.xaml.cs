@@ -52,7 +52,7 @@ namespace ControlCenter
         public static readonly ICommand RefreshCmd = new RoutedCommand("Refresh", typeof(W7Logon));
 
         //Use to determin initializing the controls, due to don't get the wrong license message 
-        private bool _isInitailizing = false;
+        private bool _isInitializing = false;
 
         public bool NeedsUserVerified()
         {
@@ -64,10 +64,10 @@ namespace ControlCenter
             // The flag covers tree construction so that OnPoaChange and OnPbaChange return early
             // if a checkbox fires before Initialize has set DataContext, which their license check
             // reads.
-            _isInitailizing = true;
+            _isInitializing = true;
             InitializeComponent();
             RegisterCommands();
-            _isInitailizing = false;
+            _isInitializing = false;
         }
 
         /// <summary>
@@ -336,7 +336,7 @@ namespace ControlCenter
         private void OnApply(object sender, RoutedEventArgs e)
         {
             IsDirty = !Apply();
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(applyButton);
         }
 
         /// <summary>
@@ -360,10 +360,10 @@ namespace ControlCenter
             IsBypassEnabled = ds.Settings.LogonBypass;
             // The flag suppresses the license check and the info dialog in OnPoaChange while
             // stored values are loaded.
-            _isInitailizing = true;
+            _isInitializing = true;
             IsTBXEnabled = ds.Settings.IsTBXEnabled;
             IsPOAEnabled = ds.Settings.IsPOAEnabled;
-            _isInitailizing = false;
+            _isInitializing = false;
             // Sign-on is set last so that the earlier setters, which can clear it, don't override
             // the stored value.
             IsSSOEnabled = ds.Settings.PBASSOEnabled;
@@ -581,7 +581,7 @@ namespace ControlCenter
         {
             //licenser
             //In the case, the forbise of invoke of the events when initailize controls. 
-            if (_isInitailizing)
+            if (_isInitializing)
                 return;
 
             DataSource ds = (DataSource)DataContext;
@@ -604,7 +604,7 @@ namespace ControlCenter
         {
             //licenser
             //In the case, the forbise of invoke of the events when initailize controls. 
-            if (_isInitailizing)
+            if (_isInitializing)
                 return;
 
             DataSource ds = (DataSource)DataContext;
@@ -649,7 +649,7 @@ namespace ControlCenter
         /// </summary>
         private void OnIsVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            FocusHelper.Focus(Button_3);
+            FocusHelper.Focus(applyButton);
         }
 
         /// <summary>
