@@ -36,7 +36,7 @@ namespace ControlCenter
             public const int AlreadyDownloaded = 4;
         }
 
-        private bool _queringBackPage = false;
+        private bool _queryingBackPage = false;
 
         private Hashtable _initializedPages;
         private PageCache _pageCache;
@@ -69,8 +69,8 @@ namespace ControlCenter
         // transitions it shows this property to the underlying control.
         public bool QueryingBackPage
         {
-            get { return _queringBackPage; }
-            set { _queringBackPage = value; }
+            get { return _queryingBackPage; }
+            set { _queryingBackPage = value; }
         }
 
         public void CanBackPage(object sender, CanExecuteRoutedEventArgs e)

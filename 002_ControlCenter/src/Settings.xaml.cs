@@ -194,16 +194,10 @@ using System.Windows.Media.Imaging;
                 // All DataSource presenters are cleared first, and only then are this hub's
                 // tracked presenters marked. This order leaves exactly the hub's own presenters
                 // flagged, whatever their earlier state.
-                foreach (UIElement temp in ds.Presenters)
-                {
-                    var p = (PagePresenter)temp;
+                foreach (PagePresenter p in ds.Presenters)
                     p.WasActivated = false;
-                }
-                foreach (IPagePresenter temp in _pagePresenters)
-                {
-                    var p = (PagePresenter)temp;
+                foreach (PagePresenter p in _pagePresenters)
                     p.WasActivated = true;
-                }
             }
         }
 
