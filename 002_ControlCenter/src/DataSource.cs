@@ -652,7 +652,7 @@ namespace ControlCenter
                 }
             }
 
-            if (IsUpdateAvailable == 0 || IsUpdateAvailable == 4)
+            if (IsUpdateAvailable == UpdateStatus.Available || IsUpdateAvailable == UpdateStatus.AlreadyDownloaded)
                 str += string.Format("/{0}|{1}/", InfraTools.GetString("Update"), "Update") + "\r";
 
             if (bNeedPages)
