@@ -266,8 +266,8 @@ namespace ControlCenter
                     return null;
                 }), null);
             }
-            // FocusHelperButton is a zero-size transparent button in the layout; this runs on the calling
-            // thread after each event.
+            // FocusHelperButton is a zero-size transparent button in the layout; this runs on the
+            // calling thread after each event.
             FocusHelper.Focus(FocusHelperButton);
         }
 
@@ -417,8 +417,8 @@ namespace ControlCenter
 
         private void OnIsVisibilityChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Returns keyboard focus to the hidden FocusHelperButton whenever the page's visibility
-            // changes.
+            // Returns keyboard focus to the hidden FocusHelperButton whenever the page's
+            // visibility changes.
             FocusHelper.Focus(FocusHelperButton);
         }
 
